@@ -1,0 +1,36 @@
+namespace DeskPals.App.Licensing;
+
+/// <summary>What one payment buys, set in one place.</summary>
+public static class Edition
+{
+    public const string BuyUrl = "https://checkout.freemius.com/app/APP_ID/plan/PLAN_ID/licenses/3/";
+    public const string PrivacyUrl = "https://site.example/privacy";
+    public const string TermsUrl = "https://site.example/terms";
+    public const string RefundsUrl = "https://site.example/refunds";
+    public const string Price   = "$4.99";
+    public const string Terms   = "One payment, no subscription. A key works on up to 3 PCs.";
+
+    public const string SiteUrl = "https://site.example";
+
+    /// <summary>
+    /// Held in memory only. Set raises Changed only when the value actually changes.
+    /// </summary>
+    public static bool IsFull { get; private set; }
+    public static event Action? Changed;
+
+    public static void Set(bool full)
+    {
+        if (IsFull == full) return;
+        IsFull = full;
+        Changed?.Invoke();
+    }
+
+    /// <summary>The two this person can always have, and every one once paid.</summary>
+    public static readonly string[] FreePals = ["Nerd", "Trolly"];
+    /// <summary>
+    /// Names are compared in their canonical form, so a name Canonical maps to null is free only in
+    /// the full edition.
+    /// </summary>
+    public static bool PalIsFree(string name) =>
+        IsFull || FreePals.Contains(Pals.PalCatalog.Canonical(name) ?? "", StringComparer.OrdinalIgnoreCase);
+}
