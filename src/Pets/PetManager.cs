@@ -1970,7 +1970,7 @@ public sealed class PetManager : IDisposable
         foreach (var alarm in _settings.Current.Alarms.ToList())
         {
             var result = JobLogic.Check(alarm, now);
-            if (result == AlarmCheck.Wait) continue;
+            if (result == AlarmCheck.Nothing) continue;
             // Stamped with today's date before it rings, so it never rings twice.
             var named = alarm.Label.Length > 0 ? " (" + alarm.Label + ")" : "";
             var clock = JobLogic.ClockText(alarm.Time);

@@ -78,7 +78,7 @@ internal sealed class RecordingSign : Window
         // changes length.
         strip.Children.Add(new StackPanel { Width = 44, VerticalAlignment = VerticalAlignment.Center, Children = { _lamp, _word } });
 
-        if (kind == RecordingKind.Audio)
+        if (kind == RecordingKind.Voice)
         {
             // The wave is laid out whole here at its resting height: the past on the left, a line for now, and a
             // quiet stretch ahead.
@@ -119,7 +119,7 @@ internal sealed class RecordingSign : Window
         StopButton = Key(Coral);
         StopButton.Content = Block(10, 10, Brushes.White);
         // Named once, because only the pause key changes meaning between states.
-        Name(StopButton, kind == RecordingKind.Audio ? "Stop recording and save" : "Stop the screen recording");
+        Name(StopButton, kind == RecordingKind.Voice ? "Stop recording and save" : "Stop the screen recording");
         StopButton.Click += (_, _) => StopPressed?.Invoke();
         strip.Children.Add(StopButton);
 
@@ -196,7 +196,7 @@ internal sealed class RecordingSign : Window
         // The title names what is being recorded and whether it is still running.
         Title = paused
             ? "Desk Pals recording is paused"
-            : Kind == RecordingKind.Audio
+            : Kind == RecordingKind.Voice
                 ? "Desk Pals is recording your voice"
                 : "The screen is being recorded";
     }

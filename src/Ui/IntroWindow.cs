@@ -14,7 +14,7 @@ public partial class IntroWindow : PixelWindow
     public IntroWindow()
     {
         InitializeComponent();
-        CoverHost.Child = CoverArt.Build(576, 748, embedded: false, havePro: true);
+        CoverHost.Child = CoverArt.Build(576, 748, stacked: true);
         // Each button raises its request first and then closes the window, so handlers must be
         // attached before the user can click.
         StartButton.Click += (_, _) => { PetHouseRequested?.Invoke(); Close(); };

@@ -91,15 +91,15 @@ internal static class PixelIcons
 
     /// <summary>Pixel calendar icon.</summary>
     public static BitmapSource Calendar() => _calendar ??= SpriteFactory.RenderAny(
-        CalendarRows, new() { ['k'] = "#3b2a55", ['p'] = "#ffc4dc", ['w'] = "#ffffff" });
+        CalendarRows, new Dictionary<char, string> { ['k'] = "#3b2a55", ['p'] = "#ffc4dc", ['w'] = "#ffffff" });
 
     /// <summary>Pixel trash bin icon.</summary>
     public static BitmapSource Bin() => _bin ??= SpriteFactory.RenderAny(
-        BinRows, new() { ['k'] = "#3b2a55" });
+        BinRows, new Dictionary<char, string> { ['k'] = "#3b2a55" });
 
     /// <summary>Pixel arrow pointing into a bar.</summary>
     public static BitmapSource Carry() => _carry ??= SpriteFactory.RenderAny(
-        CarryRows, new() { ['k'] = "#3b2a55" });
+        CarryRows, new Dictionary<char, string> { ['k'] = "#3b2a55" });
 
     /// <summary>Pixel notebook icon for the notebook entry.</summary>
     static BitmapSource Diary()
@@ -115,7 +115,7 @@ internal static class PixelIcons
         // Puts a blank row on top and keeps the first 15 edited rows. This shifts the art down one
         // pixel and keeps it 16 rows tall, so the last source row is dropped.
         var set = Enumerable.Concat(new[] { new string('.', 16) }, rows.Select(r => new string(r)).Take(15)).ToArray();
-        return SpriteFactory.Render(set, new()
+        return SpriteFactory.Render(set, new Dictionary<char, string>
         {
             ['k'] = "#3b2a55", ['c'] = "#9b7be8", ['d'] = "#7a5bcb", ['l'] = "#c7b3ff",
             ['p'] = "#fff6de", ['r'] = "#ff7fa8", ['s'] = "#ede6ff"
@@ -134,16 +134,16 @@ internal static class PixelIcons
         NavTarget.Memories => _pip ??= SpriteFactory.Get(PalCatalog.Get("Pip"))[Pose.Camera],
         NavTarget.Diff => _maple ??= SpriteFactory.Get(PalCatalog.Get("Maple"))[Pose.Idle],
         NavTarget.Reminders => _clock ??= SpriteFactory.Render(ClockRows,
-            new() { ['k'] = "#3b2a55", ['p'] = "#ff7fa8", ['w'] = "#fff6de" }),
+            new Dictionary<char, string> { ['k'] = "#3b2a55", ['p'] = "#ff7fa8", ['w'] = "#fff6de" }),
         _ => Gear(false),
     };
 
     /// <summary>True = light-coloured gear for dark backgrounds.</summary>
     public static BitmapSource Gear(bool onDark) => onDark
         ? _dark ??= SpriteFactory.Render(GearRows,
-              new() { ['k'] = "#f3f7ff", ['g'] = "#b9d4ff", ['w'] = "#3b2a55" })
+              new Dictionary<char, string> { ['k'] = "#f3f7ff", ['g'] = "#b9d4ff", ['w'] = "#3b2a55" })
         : _light ??= SpriteFactory.Render(GearRows,
-              new() { ['k'] = "#3b2a55", ['g'] = "#c9ccd6", ['w'] = "#ffffff" });
+              new Dictionary<char, string> { ['k'] = "#3b2a55", ['g'] = "#c9ccd6", ['w'] = "#ffffff" });
     /// <summary>
     /// Declared after Gear. That works because static fields start as null before any access.
     /// </summary>

@@ -1,7 +1,7 @@
 using System.Windows;
 using DeskPals.App.Licensing;
 
-namespace DeskPals.App.Ui;
+namespace DeskPals.App.Previews;
 
 /// <summary>
 /// Pals that an open panel asks for while the full edition is locked.
