@@ -3,10 +3,13 @@ namespace DeskPals.App.Licensing;
 /// <summary>What one payment buys, set in one place.</summary>
 public static class Edition
 {
-    public const string BuyUrl = "https://checkout.freemius.com/app/APP_ID/plan/PLAN_ID/licenses/3/";
-    public const string PrivacyUrl = "https://site.example/privacy";
-    public const string TermsUrl = "https://site.example/terms";
-    public const string RefundsUrl = "https://site.example/refunds";
+    /// <summary>The Freemius product and plan: the checkout sells them and LicenseService accepts only them.</summary>
+    public const string ProductId = "YOUR_PRODUCT_ID";
+    public const string PlanId = "YOUR_PLAN_ID";
+    public const string BuyUrl = "https://checkout.freemius.com/app/" + ProductId + "/plan/" + PlanId + "/licenses/3/";
+    public const string PrivacyUrl = "https://product-site.example/privacy";
+    public const string TermsUrl = "https://product-site.example/terms";
+    public const string RefundsUrl = "https://product-site.example/refunds";
     public const string Price   = "$4.99";
     public const string Terms   = "One payment, no subscription. A key works on up to 3 PCs.";
 

@@ -208,7 +208,7 @@ internal static class Locks
         // "Not now" does nothing.
         if (answer == BuyAnswer.Checkout)
         {
-            Open("https://checkout.freemius.com/app/APP_ID/plan/PLAN_ID/licenses/3/");
+            Open(Licensing.Edition.BuyUrl);
         }
         else if (answer == BuyAnswer.HaveKey)
         {

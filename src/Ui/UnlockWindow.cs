@@ -410,9 +410,9 @@ internal sealed class UnlockWindow : PixelWindow
         var legal = Text("", "Soft", new Thickness(0, 4, 0, 0));
         foreach (var (word, address) in new[]
         {
-            ("Terms", "https://shop.example/terms"),
-            ("Privacy", "https://shop.example/privacy"),
-            ("Refunds", "https://shop.example/refunds"),
+            ("Terms", Edition.TermsUrl),
+            ("Privacy", Edition.PrivacyUrl),
+            ("Refunds", Edition.RefundsUrl),
         })
         {
             // A separator goes only between links, giving "Terms · Privacy · Refunds".
@@ -472,10 +472,11 @@ internal sealed class UnlockWindow : PixelWindow
         }
 
         _remove.IsEnabled = false;
-        // The success flag is ignored; Build redraws from the edition state either way.
-        var (_, message) = await LicenseService.DeactivateAsync();
+        // Build redraws from the edition state either way; a failure keeps the key and says why.
+        var (ok, message) = await LicenseService.DeactivateAsync();
+        _remove.IsEnabled = true;
         Build();
-        Say(message, false);
+        Say(message, !ok);
     }
 
     private void Say(string text, bool error)

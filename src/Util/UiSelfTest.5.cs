@@ -9,7 +9,7 @@ using DeskPals.App.Previews;
 using DeskPals.App.Reminders;
 using DeskPals.App.Settings;
 using DeskPals.App.Ui;
-using DeskPals.App.Ui.Locks;
+using static DeskPals.App.Ui.Locks;
 
 namespace DeskPals.App.Util;
 
