@@ -29,4 +29,19 @@ public class TextDiffTests
         Assert.True(TextDiff.Compare("Hello  World", "hello world", ignoreWhitespace: true, ignoreCase: true).Identical);
         Assert.False(TextDiff.Compare("Hello  World", "hello world", ignoreWhitespace: true).Identical);
     }
+
+    [Fact]
+    public void Identical_texts_have_no_differences_and_too_large_ones_are_refused()
+    {
+        var same = TextDiff.Compare("a\r\nb\n", "a\nb");
+        Assert.True(same.Identical);
+        Assert.All(same.Rows, r => Assert.Equal(DiffKind.Same, r.Kind));
+
+        var left = string.Join("\n", Enumerable.Range(0, 2001).Select(i => "left " + i));
+        var right = string.Join("\n", Enumerable.Range(0, 2001).Select(i => "right " + i));
+        var big = TextDiff.Compare(left, right);
+        Assert.True(big.TooBig);
+        Assert.False(big.Identical);
+        Assert.Empty(big.Rows);
+    }
 }
