@@ -56,11 +56,8 @@ public static class LicenseService
         // The key this PC already holds needs no second place on the server.
         if (Current?.Key == key) return (true, "This key is already active on this PC.");
         var (ok, answer) = await PostAsync("activate.json", new { uid = Uid(), license_key = key, title = "PC " + Convert.ToHexString(RandomNumberGenerator.GetBytes(3)) });
-        using (answer)
-        {
-            if (answer is null || !ok && !answer.RootElement.TryGetProperty("error", out _)) return (false, Unreachable);
-            return Accept(answer.RootElement, key);
-        }
+        if (answer is not { } body || (!ok && !body.TryGetProperty("error", out _))) return (false, Unreachable);
+        return Accept(body, key);
     }
 
     /// <summary>Asks Freemius to free this PC's place, then forgets the key. On failure the key stays.</summary>
@@ -73,12 +70,9 @@ public static class LicenseService
         }
         var (ok, answer) = await PostAsync("deactivate.json",
             new { uid = Uid(), install_id = long.TryParse(record.InstanceId, out var id) ? id : 0, license_key = record.Key });
-        using (answer)
-        {
-            if (answer is null) return (false, Unreachable);
-            if (answer.RootElement.TryGetProperty("error", out var error) || !ok)
-                return (false, Text(error, "message") ?? "The key could not be removed. Please try again.");
-        }
+        if (answer is not { } body) return (false, Unreachable);
+        if (body.TryGetProperty("error", out var error) || !ok)
+            return (false, Text(error, "message") ?? "The key could not be removed. Please try again.");
         Clear();
         return (true, "The key is removed from this PC. You can use it on another one now.");
     }
@@ -136,15 +130,18 @@ public static class LicenseService
         return (true, "Thank you! Every pal and every page is open now.");
     }
 
-    /// <summary>POSTs JSON to the licence API; null when there is no readable answer.</summary>
-    private static async Task<(bool Ok, JsonDocument? Answer)> PostAsync(string action, object body)
+    /// <summary>POSTs JSON to the licence API; the answer is null unless it is a JSON object.</summary>
+    private static async Task<(bool Ok, JsonElement? Answer)> PostAsync(string action, object body)
     {
         try
         {
             using var client = new HttpClient(TestHandler?.Invoke() ?? new HttpClientHandler()) { Timeout = TimeSpan.FromSeconds(20) };
             using var content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
             using var response = await client.PostAsync(Api + action, content);
-            return (response.IsSuccessStatusCode, JsonDocument.Parse(await response.Content.ReadAsStringAsync()));
+            using var answer = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+            return answer.RootElement.ValueKind == JsonValueKind.Object
+                ? (response.IsSuccessStatusCode, answer.RootElement.Clone())
+                : (false, null);
         }
         catch (Exception ex)
         {
