@@ -11,7 +11,7 @@ namespace DeskPals.App.Util;
 /// </summary>
 internal sealed class FullscreenWatcher : IDisposable
 {
-    private const int MONITOR_DEFAULTTONEAREST = 2;
+    private const int MONITOR_DEFAULTTONEAREST = 2, GWL_STYLE = -16, WS_CAPTION = 0x00C00000;
 
     private readonly Func<bool> _enabled;
     private DispatcherTimer? _timer;
@@ -66,6 +66,8 @@ internal sealed class FullscreenWatcher : IDisposable
         var cls = new StringBuilder(64);
         GetClassName(hwnd, cls, cls.Capacity);
         if (hwnd == GetShellWindow() || cls.ToString() is "Progman" or "WorkerW") return null;
+        // A maximised window with its title bar fills the screen only when the taskbar hides itself.
+        if (IsZoomed(hwnd) && (GetWindowLong(hwnd, GWL_STYLE) & WS_CAPTION) == WS_CAPTION) return null;
 
         var info = new MONITORINFO { Size = Marshal.SizeOf<MONITORINFO>() };
         if (!GetWindowRect(hwnd, out var w) || !GetMonitorInfo(MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST), ref info))
@@ -83,6 +85,8 @@ internal sealed class FullscreenWatcher : IDisposable
     [DllImport("user32.dll")] private static extern IntPtr GetShellWindow();
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint processId);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetClassName(IntPtr hwnd, StringBuilder name, int max);
+    [DllImport("user32.dll")] private static extern bool IsZoomed(IntPtr hwnd);
+    [DllImport("user32.dll")] private static extern int GetWindowLong(IntPtr hwnd, int index);
     [DllImport("user32.dll")] private static extern bool GetWindowRect(IntPtr hwnd, out RECT rect);
     [DllImport("user32.dll")] private static extern IntPtr MonitorFromWindow(IntPtr hwnd, int flags);
     [DllImport("user32.dll")] private static extern bool GetMonitorInfo(IntPtr monitor, ref MONITORINFO info);
