@@ -10,9 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using DeskPals.App.Models;
-using DeskPals.App.Services;
-using DeskPals.App.Views;
 
 namespace DeskPals.App.Util;
 
@@ -34,6 +31,23 @@ internal static partial class UiSelfTest
                 yield return grandchild;
             }
         }
+    }
+
+    /// <summary>
+    /// Every logical descendant of <paramref name="root"/>, depth-first, the root excluded. Unlike
+    /// <see cref="Drawn"/> it reaches flow content: paragraphs, lists, tables and their inlines.
+    /// </summary>
+    private static IEnumerable<DependencyObject> Descendants(DependencyObject root)
+        => LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
+    /// <summary>Runs the dispatcher for <paramref name="seconds"/>, so layout, timers, animations and pals move on.</summary>
+    private static void Pump(double seconds)
+    {
+        var frame = new DispatcherFrame();
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(seconds) };
+        timer.Tick += (_, _) => { timer.Stop(); frame.Continue = false; };
+        timer.Start();
+        Dispatcher.PushFrame(frame);
     }
 
     /// <summary>

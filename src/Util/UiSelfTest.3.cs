@@ -21,6 +21,53 @@ internal static partial class UiSelfTest
     static bool _petHouse;
     static bool _asked;
 
+    /// <summary>
+    /// Counts the controls of <paramref name="w"/> that carry a feature mark in _controls, and adds
+    /// each mark that Features does not know to _missing.
+    /// </summary>
+    static void CountMarked(Window w)
+    {
+        // Forces a layout pass before walking the window.
+        w.UpdateLayout();
+        foreach (var node in Drawn(w))
+        {
+            var id = Preview.GetFeature(node);
+            if (id != null)
+            {
+                _controls++;
+                // Every id that Features does not know is added, repeats included.
+                if (!Features.Has(id))
+                {
+                    _missing.Add(id);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Looks up a non-public instance method of App by name and runs it on _app. A name that is
+    /// not found fails at the Invoke call.
+    /// </summary>
+    static void Call(string name, params object[] args) =>
+        typeof(App).GetMethod(name, System.Reflection.BindingFlags.NonPublic |
+                                    System.Reflection.BindingFlags.Instance)!
+            .Invoke(_app, args);
+
+    static List<MemoriesWindow> OpenPreviews()
+    {
+        return _app.Windows.OfType<MemoriesWindow>().ToList();
+    }
+
+    static void MarkPetHouse()
+    {
+        _petHouse = true;
+    }
+
+    static void TourOffered()
+    {
+        _asked = true;
+    }
+
     static void PreviewChecks(string folder, Action<string, bool> check, Action<System.Windows.Controls.Primitives.ButtonBase> press, Func<Window, Window> hidden)
     {
         // Every check below assumes the free edition. Each later switch to a key is undone before
@@ -329,9 +376,9 @@ internal static partial class UiSelfTest
             house.UpdateLayout();
             var before = store.Current.EnabledPals.ToList();
             int namesBefore = store.Current.PetNames.Count;
-            // The event is raised on whatever Spot finds for the name. If nothing is found,
+            // The event is raised on whatever NamePill finds for the name. If nothing is found,
             // nothing is raised and the checks after it fail.
-            Spot("BUMBLE", house)?.RaiseEvent(new System.Windows.Input.MouseButtonEventArgs(System.Windows.Input.Mouse.PrimaryDevice, 0, System.Windows.Input.MouseButton.Left)
+            NamePill("BUMBLE", house)?.RaiseEvent(new System.Windows.Input.MouseButtonEventArgs(System.Windows.Input.Mouse.PrimaryDevice, 0, System.Windows.Input.MouseButton.Left)
             { RoutedEvent = UIElement.MouseLeftButtonUpEvent });
             house.UpdateLayout();
             check("pet house: pressing a locked pal puts it on show", house.LockedShown == "Bumble"
@@ -360,10 +407,10 @@ internal static partial class UiSelfTest
             check("pet house: looking at it renames nobody", store.Current.PetNames.Count == namesBefore);
 
             // Another locked pal replaces it; a free one brings the ordinary page back.
-            Spot("DOT", house)?.RaiseEvent(new System.Windows.Input.MouseButtonEventArgs(System.Windows.Input.Mouse.PrimaryDevice, 0, System.Windows.Input.MouseButton.Left)
+            NamePill("DOT", house)?.RaiseEvent(new System.Windows.Input.MouseButtonEventArgs(System.Windows.Input.Mouse.PrimaryDevice, 0, System.Windows.Input.MouseButton.Left)
             { RoutedEvent = UIElement.MouseLeftButtonUpEvent });
             check("pet house: another locked pal takes its place", house.LockedShown == "Dot" && Invited() == "Dot");
-            Spot("TROLLY", house)?.RaiseEvent(new System.Windows.Input.MouseButtonEventArgs(System.Windows.Input.Mouse.PrimaryDevice, 0, System.Windows.Input.MouseButton.Left)
+            NamePill("TROLLY", house)?.RaiseEvent(new System.Windows.Input.MouseButtonEventArgs(System.Windows.Input.Mouse.PrimaryDevice, 0, System.Windows.Input.MouseButton.Left)
             { RoutedEvent = UIElement.MouseLeftButtonUpEvent });
             check("pet house: a free pal brings the ordinary page back",
                 house.LockedShown == null && house.LockedPanel.Visibility != Visibility.Visible && Invited() == "");
@@ -457,7 +504,7 @@ internal static partial class UiSelfTest
         // Reset before the handlers are attached, so the flags reflect only this tour and this
         // licence window.
         _petHouse = false; _asked = false;
-        intro.PetHouseRequested += () => { _petHouse = true; };
+        intro.PetHouseRequested += MarkPetHouse;
         press(intro.TourButton);
         var tour = intro.Tour;
         check("tour: the welcome page's button starts it at step 1",

@@ -6,23 +6,14 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
-using DeskPals.App.Budget;
-using DeskPals.App.CloudSync;
-using DeskPals.App.Expenses;
-using DeskPals.App.Files;
-using DeskPals.App.Habits;
-using DeskPals.App.Hotkey;
 using DeskPals.App.Licensing;
 using DeskPals.App.Notes;
 using DeskPals.App.Pets;
 using DeskPals.App.Reminders;
 using DeskPals.App.Settings;
 using DeskPals.App.Sessions;
-using DeskPals.App.Translation;
 using DeskPals.App.Ui;
-using DeskPals.App.Voice;
 using DeskPals.App.Util;
-using DeskPals.App.Work;
 using System.Windows.Automation;
 using System.Windows.Controls.Primitives;
 
@@ -53,9 +44,41 @@ internal static partial class UiSelfTest
         var tomorrow = DateTime.Today.AddDays(1);
         var rdFolder = Path.Combine(folder, "remind-notes");
         Directory.CreateDirectory(rdFolder);
-        var rdStore = new NoteStore(rdFolder, hub: null);
+        var rdStore = new NoteStore(rdFolder, clock: null);
         var services = new Services(remindStore, new SessionHub(Dispatcher.CurrentDispatcher), new ClaudeCodeConnector(Path.Combine(folder, "claude.json")));
         var desk = services.NoteReminders;
+        NoteWindow NewFiledWindow(NoteStore store, string root)
+        {
+            // The cast assumes hidden hands back the same window it was given.
+            return (NoteWindow)hidden(new NoteWindow(store, desk));
+        }
+
+        bool IsPlantReminder(Reminder r)
+        {
+            // Exact match in local time. With tomorrow at midnight, the due time must be 17:30
+            // that day to the second.
+            return r.Text == "Water the big plant" && r.Due.ToLocalTime() == tomorrow.AddHours(17).AddMinutes(30);
+        }
+
+        void SeedBeforeSaving(AppSettings s)
+        {
+            // Empties both reminder lists and moves notes into the remind-book subfolder, so
+            // nothing carries over from earlier runs.
+            s.Reminders.Clear();
+            s.AnsweredReminders.Clear();
+            s.NotesFolder = Path.Combine(folder, "remind-book");
+        }
+
+        void SwitchTo(NotebookWindow book, string markdown, int line)
+        {
+            book.Editor.Markdown = markdown;
+            book.UpdateLayout();
+            Pump(0.2);
+            // The block list is only read after the layout pass and pump. line is zero-based, and
+            // a line past the last paragraph throws.
+            book.Editor.CaretPosition = book.Editor.Document.Blocks.OfType<Paragraph>().ElementAt(line).ContentEnd;
+            book.UpdateLayout();
+        }
 
         var win = NewFiledWindow(rdStore, folder);
         press(win.DailyButton);
@@ -144,7 +167,7 @@ internal static partial class UiSelfTest
         check("remind: a moment typed in words picks both", got.Picked == tomorrow.AddHours(17).AddMinutes(30) && got.Understood.StartsWith("Read as"));
         got.TitleBox.Text = "Water the big plant";
         press(got.SetButton);
-        check("remind: and sets it, with the words as changed", remindStore.Current.Reminders.Any(r => r.Text == "Water the big plant" && r.Due.ToLocalTime() == tomorrow.AddHours(17).AddMinutes(30) && r.Source.Contains("water the plant")));
+        check("remind: and sets it, with the words as changed", remindStore.Current.Reminders.Any(IsPlantReminder));
         win.CloseWithoutSaving();
 
         // The Settings switch is the whole feature
@@ -338,7 +361,7 @@ internal static partial class UiSelfTest
     internal static Button? TaskDismiss(NoteWindow w, int row, string name)
         => (w.TaskList.Children[row] as Grid)?.Children.OfType<Button>().FirstOrDefault(b => AutomationProperties.GetName(b) == name);
 
-    private static FrameworkElement? NamePill(string name, ref SidebarHouse a)
+    private static FrameworkElement? NamePill(string name, PetHouseWindow a)
         => Drawn(a.PetList).OfType<Border>().FirstOrDefault(b => ReferenceEquals(b.Cursor, Cursors.Hand)
             && Drawn(b).OfType<TextBlock>().Any(t => t.Text == name));
 

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
@@ -80,7 +81,7 @@ internal static partial class UiSelfTest
         note.SetSampleText("one more\n[x] and a finished one");
         Press(note.TaskButton);              // stays open; adds on to the same list
         Check("a second go adds more tasks to the same list (4 in all, 2 done)",
-            note.TaskList.Children.Count == 4 && noteStore.TodayTasks().Done.Count == 2);
+            note.TaskList.Children.Count == 4 && noteStore.TodayTasks().DoneToday.Count == 2);
 
         // Enter while the box is open keeps filing into the same button; Done closes it once.
         Check("Enter keeps filing into the button used last",
@@ -282,8 +283,10 @@ internal static partial class UiSelfTest
         notebook.ShowPage(NotebookPage.Today);     // rebuild the day list
         Pump(0.3);
         var today = DateOnly.FromDateTime(DateTime.Now);
+        // A day counts as past only when its date is before today and NoteStore does not treat
+        // its note as empty.
         var earlierDay = noteStore2.DailyNotes()
-            .Where(d => d.Item1 < today)
+            .Where(d => d.Item1 < today && !NoteStore.IsEmptyDay(d.Item2))
             .Select(d => d.Item1)
             .DefaultIfEmpty()
             .Max();
@@ -390,10 +393,11 @@ internal static partial class UiSelfTest
         var calendarDay = new DateOnly(2026, 9, 1);
         var calendar = notebook.BuildCalendar(new DateOnly(2026, 9, 1));
         var cells = Descendants(calendar).OfType<Border>().ToList();
-        Border? Cell(string tip) => cells.FirstOrDefault(c => c.ToolTip as string == tip);
+        // Matches on the automation name, which is what BuildCalendar sets.
+        Border? Cell(string name) => cells.FirstOrDefault(c => AutomationProperties.GetName(c) == name);
         Check("the calendar marks a day that has a note and not one that has none",
-            Cell("") != null && Cell("2026-09-03 has no note") != null);
-        var noted = Cell("");
+            Cell("2026-09-01 has a note") != null && Cell("2026-09-03 has no note") != null);
+        var noted = Cell("2026-09-01 has a note");
         noted!.RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Left)
         {
             RoutedEvent = UIElement.MouseLeftButtonUpEvent,
@@ -660,23 +664,23 @@ internal static partial class UiSelfTest
         carryStore.Add(NoteCategory.Task, "fresh one");
         var carryNote = (NoteWindow)Hidden(new NoteWindow(carryStore, null));
         Check("today's list shows only today's task, with a dustbin and no carry button",
-            carryNote.TaskList.Children.Count == 1 && RowButton(carryNote, 0, "Delete task") != null
-            && RowButton(carryNote, 0, "Carry to today") == null);
+            carryNote.TaskList.Children.Count == 1 && TaskDismiss(carryNote, 0, "Delete task") != null
+            && TaskDismiss(carryNote, 0, "Carry to today") == null);
         Press(carryNote.PrevDay);
         Check("an earlier day's open task has both a carry button and a dustbin",
-            carryNote.TaskList.Children.Count == 2 && RowButton(carryNote, 0, "Carry to today") != null
-            && RowButton(carryNote, 0, "Delete task") != null);
+            carryNote.TaskList.Children.Count == 2 && TaskDismiss(carryNote, 0, "Carry to today") != null
+            && TaskDismiss(carryNote, 0, "Delete task") != null);
         Check("the buttons are hidden until the pointer is over the row",
-            RowButton(carryNote, 0, "Delete task")!.Visibility == Visibility.Hidden);
-        var remind = RowButton(carryNote, 0, "Remind me");
+            TaskDismiss(carryNote, 0, "Delete task")!.Visibility == Visibility.Hidden);
+        var remind = TaskDismiss(carryNote, 0, "Remind me");
         Check("an open task also has Bumble's reminder button (hidden until hover)",
             remind != null && remind.Visibility == Visibility.Hidden);
-        Press(RowButton(carryNote, 0, "Carry to today")!);
+        Press(TaskDismiss(carryNote, 0, "Carry to today")!);
         var carried = carryStore.GetTasks().First(x => x.Text == "old one");
         Check("carrying moves the task to today and remembers the day it came from",
             carried.Date == DateOnly.FromDateTime(DateTime.Now)
             && carried.From == DateOnly.FromDateTime(DateTime.Now.AddDays(-3)));
-        Press(RowButton(carryNote, 0, "Delete task")!);
+        Press(TaskDismiss(carryNote, 0, "Delete task")!);
         Check("the dustbin deletes the task from Tasks.md",
             !File.ReadAllText(carryStore.TasksFile).Contains("old two") && carryStore.GetTasks().Count == 2);
         carryNote.Close();
@@ -1064,7 +1068,8 @@ internal static partial class UiSelfTest
         Check("recording sign: voice shows moving waves, the time and a stop button",
             voiceSign.TimeText == "1:05" && voiceSign.WaveHeights[^1] > voiceSign.WaveHeights[0] && stops == 1);
         var pauses = 0;
-        voiceSign.PausePressed += () => pauses++;
+        // Stands in for the recorder, which answers a pause by flipping the sign.
+        voiceSign.PausePressed += () => { pauses++; voiceSign.Show(!voiceSign.Paused); };
         Press(voiceSign.PauseButton);
         var frozen = voiceSign.WaveHeights;
         voiceSign.Update(TimeSpan.FromSeconds(65), 0.9f);
