@@ -47,6 +47,7 @@ internal static partial class UiSelfTest
         var rdStore = new NoteStore(rdFolder, clock: null);
         var services = new Services(remindStore, new SessionHub(Dispatcher.CurrentDispatcher), new ClaudeCodeConnector(Path.Combine(folder, "claude.json")));
         var desk = services.NoteReminders;
+
         NoteWindow NewFiledWindow(NoteStore store, string root)
         {
             // The cast assumes hidden hands back the same window it was given.
