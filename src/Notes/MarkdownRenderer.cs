@@ -51,10 +51,13 @@ public sealed class MarkdownRenderer
     /// FindResource throws on a missing key and needs Application.Current, so rendering must run
     /// inside the app with these resources loaded.
     /// </summary>
-    private static Brush Res(string key) => (Brush)Application.Current.FindResource(key);
-    private static FontFamily Pixel => (FontFamily)Application.Current.FindResource("PixelFont");
+    internal static Brush Res(string key) => (Brush)Application.Current.FindResource(key);
+    internal static FontFamily Pixel => (FontFamily)Application.Current.FindResource("PixelFont");
     private static FontFamily Body => (FontFamily)Application.Current.FindResource("BodyFont");
 
+
+    /// <summary>Level 1 is 28, 2 is 22, 3 is 18, and levels 4 to 6 share 16.</summary>
+    internal static int HeadingSize(int level) => level switch { 1 => 28, 2 => 22, 3 => 18, _ => 16 };
 
     public FlowDocument Render(string markdown)
     {
@@ -85,8 +88,7 @@ public sealed class MarkdownRenderer
         {
             case HeadingBlock h:
             {
-                // Level 1 is 28, 2 is 22, 3 is 18, and levels 4 to 6 share 16.
-                int size = h.Level switch { 1 => 28, 2 => 22, 3 => 18, _ => 16 };
+                int size = HeadingSize(h.Level);
                 var para = new Paragraph
                 {
                     FontFamily = Pixel,

@@ -104,6 +104,8 @@ public sealed class NoteStore(string root, Func<DateTime>? clock = null)
             else if (category == NoteCategory.Task) SeparateDays(file);
             if (category == NoteCategory.Task && LastTaskDate(file) != dated)
                 body.Insert(0, (LastTaskDate(file) != null ? Environment.NewLine : "") + DayHeading(dated) + Environment.NewLine);
+            // A file saved without a final newline (Notepad does that) would glue the first new line onto its last.
+            if (File.ReadAllText(file) is { Length: > 0 } old && !old.EndsWith('\n')) body.Insert(0, Environment.NewLine);
             File.AppendAllText(file, body.ToString(), Utf8);
             Changed?.Invoke();
         }
@@ -122,16 +124,16 @@ public sealed class NoteStore(string root, Func<DateTime>? clock = null)
         return null;
     }
 
-    private static string DayHeading(string date) =>
+    private string DayHeading(string date) =>
         !DateTime.TryParseExact(date, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day)
             ? "## " + date
-            : "## " + day.ToString(day.Year == DateTime.Now.Year ? "dddd d MMMM" : "dddd d MMMM yyyy", CultureInfo.InvariantCulture);
+            : "## " + day.ToString(day.Year == _now().Year ? "dddd d MMMM" : "dddd d MMMM yyyy", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Puts a day heading above each run of one day's checkbox lines, with a blank line
     /// between days, and rewrites the file only if something was added.
     /// </summary>
-    private static void SeparateDays(string file)
+    private void SeparateDays(string file)
     {
         var lines = File.ReadAllLines(file).ToList();
         string? day = null;
@@ -197,9 +199,10 @@ public sealed class NoteStore(string root, Func<DateTime>? clock = null)
 
     public static TaskItem? ParseTask(string? line, int lineIndex)
     {
-        DateOnly Day(string s) => DateOnly.ParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+        // A hand-edited date that is no day (2024-02-30) leaves the line plain text.
+        DateOnly? Day(string s) => DateOnly.TryParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : null;
         var m = TaskLine.Match(line ?? "");
-        return m.Success ? new TaskItem(lineIndex, m.Groups[1].Value == "x", Day(m.Groups[2].Value), m.Groups[3].Value,
+        return m.Success && Day(m.Groups[2].Value) is { } date ? new TaskItem(lineIndex, m.Groups[1].Value == "x", date, m.Groups[3].Value,
             m.Groups[5].Success ? Day(m.Groups[5].Value) : (DateOnly?)null, m.Groups[4].Success ? Day(m.Groups[4].Value) : (DateOnly?)null) : null;
     }
 
@@ -350,10 +353,9 @@ public sealed class NoteStore(string root, Func<DateTime>? clock = null)
             foreach (var line in lines)
             {
                 var m = StickyStart.Match(line);
-                if (m.Success)
+                if (m.Success && DateTime.TryParseExact(m.Groups[1].Value + " " + (m.Groups[2].Success ? m.Groups[2].Value : "00:00"),
+                        "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var when))
                 {
-                    var when = DateTime.ParseExact(m.Groups[1].Value + " " + (m.Groups[2].Success ? m.Groups[2].Value : "00:00"),
-                        "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
                     entries.Add((when, [m.Groups[3].Success ? m.Groups[3].Value : ""]));
                 }
                 else if (entries.Count == 0) { if (line.Trim().Length > 0) entries.Add((null, [line])); }
