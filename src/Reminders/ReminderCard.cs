@@ -191,7 +191,7 @@ internal sealed class ReminderCard : Border {
     /// chooses one in the editor.
     /// </summary>
     public static ReminderCard Ask(string title, Func<DateTime> now, TimeOnly usual) {
-        return Suggest(new Detection(title, ""), now, usual);
+        return Suggest(new Detection(title, "", null, null), now, usual);
     }
 
     /// <summary>

@@ -34,7 +34,7 @@ public static class WhenReader
         pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
 
     /// <summary>
-    /// The line without its list prefix and a trailing carried date stamp.
+    /// The line without its list prefix and its trailing carried and done date stamps.
     /// </summary>
     public static string Plain(string line) => Carried.Replace(Prefix.Replace(line ?? "", "", 1), "").Trim();
 
@@ -363,9 +363,9 @@ public static class WhenReader
         text = Regex.Replace(text, @"^(mon|tue|tues|wed|thu|thur|thurs|fri|sat|sun)\b", "this $1", Options);
         // A lone "9" or "14:30" becomes a time said with "at", landing today or tomorrow.
         if (Regex.IsMatch(text, @"^\d{1,2}([:.]\d{2})?$")) text = "at " + text;
-        // An hour after a full day name or "tomorrow" gets "at", so BareHour reads it at the
-        // sentence end: "monday 5" becomes 17:00.
-        text = Regex.Replace(text, @"(?<=day |tomorrow )(\d{1,2})$", "at $1", Options);
+        // An hour after a day name, full or short, or "tomorrow" gets "at", so BareHour reads it at
+        // the sentence end: "monday 5" becomes 17:00.
+        text = Regex.Replace(text, @"(?<=(?:day|tomorrow|mon|tue|tues|wed|thu|thur|thurs|fri|sat|sun) )(\d{1,2})$", "at $1", Options);
         // "remind me" makes it an ask, so past-sounding words do not drop it. It also lifts short
         // input past the four-character minimum.
         var read = Read("remind me " + text, now);
@@ -409,8 +409,8 @@ public static class WhenReader
     // Real words that sit close to a clock word and are left alone.
     private static readonly HashSet<string> Leave = new(StringComparer.OrdinalIgnoreCase)
     {
-        "toady", "sundae", "sundays", "mondays", "tuesdays", "fridays", "saturdays",
-        "reminded", "reminds", "reminding", "remand", "remands", "weekends", "tonights", "todays",
+        "toady", "sundae", "sundays", "mondays", "tuesdays", "wednesdays", "thursdays", "fridays", "saturdays",
+        "reminders", "reminded", "reminds", "reminding", "remand", "remands", "weekends", "tonights", "todays",
     };
 
     // Common misspellings, corrected outright.
@@ -442,7 +442,7 @@ public static class WhenReader
     /// </summary>
     private static readonly Regex Prefix = R(
         @"^\s*(?:[-*>]\s+|#{1,6}\s+)?(?:\[[ x]\]\s*)?(?:\*\*[\d:\- ]{4,16}\*\*\s*)?(?:\d{4}-\d{2}-\d{2}\s{2,})?");
-    private static readonly Regex Carried = R(@"\s*\((?:done|from) \d{4}-\d{2}-\d{2}\)\s*$");
+    private static readonly Regex Carried = R(@"(?:\s*\((?:done|from) \d{4}-\d{2}-\d{2}\))+\s*$");
     private static readonly Regex Asks = R(
         @"\b(?:remind\s+me|reminder|don['’]?t\s+forget|do\s+not\s+forget|remember\s+to)\b");
     private static readonly Regex Gone = R(
