@@ -25,6 +25,7 @@ public sealed class WheelPicker : Control
         Width = 72;
         Height = 104;
         FontSize = 30;
+        Margin = new Thickness(4, 0, 4, 0);
         Cursor = Cursors.Hand;
     }
 
