@@ -144,9 +144,9 @@ internal sealed class MusicPopup : PixelWindow
     /// <summary>
     /// FindResource throws when the key is missing, and this needs Application.Current to be set.
     /// </summary>
-    private static FontFamily Font(string key) => (FontFamily)Application.Current.FindResource(key);
+    internal static FontFamily Font(string key) => (FontFamily)Application.Current.FindResource(key);
 
-    private static Image Pic(BitmapSource? source, double scale)
+    internal static Image Pic(BitmapSource? source, double scale)
     {
         Image img = new()
         {
@@ -280,8 +280,9 @@ internal sealed class MusicPopup : PixelWindow
         {
             // Wraps past the end of the list. With 5 tracks and Index 3, the rows are 3, 4 and 0.
             int i = (start + k) % _p.Tracks.Count;
-            bool current = i == _p.Index;
-            _rows.Children.Add(SongRow(i, current));
+            // Clicking the current row pauses or resumes, and any other row starts that track.
+            _rows.Children.Add(SongRow(MusicPlayer.TitleOf(_p.Tracks[i]), i, i == _p.Index, _p.IsPlaying, _p.Length,
+                () => { if (i == _p.Index) _p.Toggle(); else _p.Play(i); }));
         }
         if (_p.Tracks.Count == 0)
         {
@@ -295,7 +296,8 @@ internal sealed class MusicPopup : PixelWindow
         UpdateProgress();
     }
 
-    private Border SongRow(int index, bool current)
+    /// <summary>One numbered song; the Music page lists its songs with these rows too.</summary>
+    internal static Border SongRow(string title, int index, bool current, bool playing, TimeSpan length, Action click)
     {
         Brush ink = Meter.Hex("#3B2A55");
         // The current row shows a note icon, and the others show a 1-based number.
@@ -317,17 +319,17 @@ internal sealed class MusicPopup : PixelWindow
         };
         TextBlock name = new()
         {
-            Text = MusicPlayer.TitleOf(_p.Tracks[index]).ToUpperInvariant(), FontFamily = Font("PixelFont"),
+            Text = title.ToUpperInvariant(), FontFamily = Font("PixelFont"),
             FontSize = 15, Foreground = ink, TextTrimming = TextTrimming.CharacterEllipsis,
         };
         TextBlock state = new()
         {
-            Text = current ? (_p.IsPlaying ? "playing" : "paused") : "song", FontFamily = Font("BodyFont"),
+            Text = current ? (playing ? "playing" : "paused") : "song", FontFamily = Font("BodyFont"),
             FontSize = 12.5, Foreground = Meter.Hex("#7A5BCB"), Margin = new Thickness(0, 2, 0, 0),
         };
         TextBlock time = new()
         {
-            Text = current && _p.Length > TimeSpan.Zero ? MusicPlayer.Clock(_p.Length) : "",
+            Text = current && length > TimeSpan.Zero ? MusicPlayer.Clock(length) : "",
             FontFamily = Font("PixelFont"), FontSize = 18, Foreground = Meter.Hex("#E63946"),
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 4, 0),
         };
@@ -357,13 +359,7 @@ internal sealed class MusicPopup : PixelWindow
         {
             if (!current) row.Background = Brushes.Transparent;
         };
-        row.MouseLeftButtonUp += (_, _) =>
-        {
-            // The index is fixed when the row is built. Clicking the current row pauses or
-            // resumes, and any other row starts that track.
-            if (index == _p.Index) _p.Toggle();
-            else _p.Play(index);
-        };
+        row.MouseLeftButtonUp += (_, _) => click();
         return row;
     }
 

@@ -56,6 +56,38 @@ internal sealed class StickerLayer : Canvas
     private Holder? _selected;
     private Point _lastMenuPoint;
 
+    /// <param name="page">The page the stickers belong to, asked afresh on every reload.</param>
+    public StickerLayer(MemoryStore store, Func<string> page)
+    {
+        _store = store;
+        _page = page;
+        // A dashed box and a word over each gutter show where stickers go. They take no clicks,
+        // and the layer has no background, so clicks on empty space reach the photos below.
+        System.Windows.Shapes.Rectangle Hint() => new()
+        {
+            Stroke = MemoriesWindow.Hex(Purple), StrokeThickness = 2, StrokeDashArray = [4, 3],
+            Fill = MemoriesWindow.Hex("#226A58C8"), IsHitTestVisible = false,
+        };
+        TextBlock Word() => new()
+        {
+            Text = "STICKERS\nGO HERE", FontFamily = MemoriesWindow.Font("PixelFont"), FontSize = 11,
+            Foreground = MemoriesWindow.Hex(Purple), IsHitTestVisible = false,
+        };
+        _hintLeft = Hint();
+        _hintRight = Hint();
+        _tagLeft = Word();
+        _tagRight = Word();
+        _toolRow = new StackPanel { Orientation = Orientation.Horizontal };
+        _colourRow = new WrapPanel { Margin = new Thickness(6, 0, 6, 8) };
+        _toolbar = new Border { Visibility = Visibility.Collapsed };
+        BuildToolbar();
+        foreach (var ui in new UIElement[] { _hintLeft, _hintRight, _tagLeft, _tagRight, _toolbar }) Children.Add(ui);
+        // Sticker Z values only ever climb, so the toolbar sits above any of them.
+        Panel.SetZIndex(_toolbar, int.MaxValue);
+        ShowHint(false, instant: true);
+        SizeChanged += OnSizeChanged;
+    }
+
     /// <summary>How wide the book page itself is, so the sticker gutters know where to stop.</summary>
     public double CentreWidth { get; set; }
 
@@ -135,16 +167,11 @@ internal sealed class StickerLayer : Canvas
         _holders[s.Id] = h;
         Position(h);
 
-        h.El.MouseLeftButtonDown += (_, e) => { e.Handled = true; Select(h); BeginDrag(h, e); };
+        // A second press on a bubble writes in it rather than starting a drag.
+        h.El.MouseLeftButtonDown += (_, e) => { e.Handled = true; if (e.ClickCount == 2 && h.Words != null) { EditText(h); return; } Select(h); BeginDrag(h, e); };
         h.El.MouseLeftButtonUp += (_, _) => EndDrag(h);
         h.El.MouseMove += (_, e) => Drag(h, e);
         h.El.MouseRightButtonUp += (_, e) => { e.Handled = true; Select(h); };
-        // This handler is attached after the drag handler on the same event, so it only sees the
-        // press if that earlier handler leaves it unhandled.
-        h.El.MouseLeftButtonDown += (_, e) =>
-        {
-            if (e.ClickCount == 2 && h.Words != null) { e.Handled = true; EditText(h); }
-        };
         return h;
     }
 
