@@ -31,7 +31,7 @@ internal static class ScreenshotMode
         Save(dir, "pet-house", new PetHouseWindow(services, pets));
         Save(dir, "notebook", new NotebookWindow(services));
         Save(dir, "music", new MusicWindow(services, "peach", preview));
-        Save(dir, "memories", new MemoriesWindow(services, preview));
+        Save(dir, "memories", new MemoriesWindow(services, preview: preview));
         Save(dir, "reminders", new RemindersWindow(services, pets, preview));
         Save(dir, "diff", new DiffWindow(preview));
         Save(dir, "settings", new SettingsWindow(services));
