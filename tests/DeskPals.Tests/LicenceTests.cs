@@ -125,7 +125,7 @@ public class LicenceTests
         Assert.All(locked, name => Assert.Equal(name, Features.Get("pal." + name).Place));
         Assert.All(Features.Everything, f => Assert.Contains(f.Demo, demos));
         Assert.Equal("memories", Features.Get("no such card").Id);
-        Edition.Set(true);
+        data.Unlock();
         Assert.All(PalCatalog.All, p => Assert.True(Edition.PalIsFree(p.Name)));
     }
 }

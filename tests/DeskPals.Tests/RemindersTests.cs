@@ -82,7 +82,7 @@ public class RemindersTests
     public void Setting_a_reminder_from_a_line_replaces_the_one_with_its_title_and_answers_the_line()
     {
         using var data = new TempData();
-        Edition.Set(true);
+        data.Unlock();
         var store = SettingsStore.Load();
         store.Update(s => s.Reminders.Add(new Reminder { Due = Now.ToUniversalTime().AddDays(2), Text = "Call mum" }));
         var desk = new ReminderDesk(store, () => Now);

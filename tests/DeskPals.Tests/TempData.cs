@@ -1,3 +1,6 @@
+using DeskPals.App.Licensing;
+using DeskPals.App.Util;
+
 namespace DeskPals.Tests;
 
 /// <summary>
@@ -16,10 +19,22 @@ public sealed class TempData : IDisposable
 
     public string PathOf(string name) => Path.Combine(Dir, name);
 
+    /// <summary>
+    /// Reaches the full edition the one way the app allows: a key that the licence server, here the
+    /// test's own StubServer, accepts.
+    /// </summary>
+    public void Unlock()
+    {
+        LicenseService.TestHandler = () => new StubServer((_, _) =>
+            (200, $$"""{"plugin_id":"{{Edition.ProductId}}","license_plan_id":"{{Edition.PlanId}}","install_id":1}"""));
+        try { Assert.True(LicenseService.ActivateAsync("TEST-KEY").Result.Ok); }
+        finally { LicenseService.TestHandler = null; }
+    }
+
     public void Dispose()
     {
+        LicenseService.Clear();
         Environment.SetEnvironmentVariable("DESKPALS_DATA_DIR", null);
-        DeskPals.App.Licensing.Edition.Set(false);
         try { Directory.Delete(Dir, true); } catch (IOException) { }
     }
 }
