@@ -61,7 +61,8 @@ public partial class App : Application
 
         // The developer switches run against a scratch data folder, set before
         // anything at start-up creates files in the real one.
-        if (e.Args.Any(x => x is "--screenshots" or "--selftest-ui" or "--installer-art")
+        if (new[] { "--screenshots", "--selftest-ui", "--installer-art" }.Any(s =>
+                Array.FindIndex(e.Args, x => x.Equals(s, StringComparison.OrdinalIgnoreCase)) is var i && i >= 0 && i + 1 < e.Args.Length)
             && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DESKPALS_DATA_DIR")))
         {
             // All three of these modes exit before the mutex is taken.
@@ -343,7 +344,7 @@ public partial class App : Application
         System.Diagnostics.Process.Start(
             new System.Diagnostics.ProcessStartInfo("notepad.exe", "\"" + file + "\"") { UseShellExecute = true });
 
-    private void CloseOthers(Window keep)
+    private void CloseOthers(Window? keep)
     {
         // The note window isn't in this list, so it stays open across tool swaps.
         foreach (var w in new Window?[] { _settingsWindow, _petHouse, _notebook, _music, _memories, _reminders, _diff, _intro })
@@ -475,7 +476,7 @@ public partial class App : Application
     private void OpenIntro(bool tour = false)
     {
         // Settings steps behind when the guide takes over the screen.
-        CloseOthers(_intro ?? new Window());
+        CloseOthers(_intro);
         if (_intro is not null)
         {
             if (tour) _intro.StartTour();

@@ -1180,7 +1180,7 @@ public sealed class PetManager : IDisposable
         return item;
     }
 
-    private static MenuItem Item(string header, Action click)
+    internal static MenuItem Item(string header, Action click)
     {
         var item = new MenuItem { Header = header };
         item.Click += (_, _) => click();

@@ -21,11 +21,12 @@ internal static class Visitors
 
     static Visitors()
     {
-        // This subscription is made once, when Visitors is first used.
-        Edition.Changed += () =>
+        // This subscription is made once, when Visitors is first used. Changed may come from
+        // another thread, and Clear touches the windows.
+        Edition.Changed += () => Application.Current?.Dispatcher.BeginInvoke(() =>
         {
             if (Edition.IsFull) Clear();
-        };
+        });
     }
 
     public static event Action? Changed;
