@@ -39,7 +39,7 @@ public partial class BubbleWindow : Window
     }
     public void Dismiss() { _expiry.Stop(); Dismissed?.Invoke(this); Hide(); }
     private void OnCloseClicked(object sender, MouseButtonEventArgs e) { Dismiss(); e.Handled = true; }
-    private void OnCloseEnter(object sender, MouseEventArgs e) => CloseButton.Foreground = (Brush)FindResource("InkSoftBrush");
+    private void OnCloseEnter(object sender, MouseEventArgs e) => CloseButton.Foreground = (Brush)FindResource("InkBrush");
     private void OnCloseLeave(object sender, MouseEventArgs e) => CloseButton.Foreground = (Brush)FindResource("InkSoftBrush");
     private static SolidColorBrush Frozen(string hex)
     { var brush = (SolidColorBrush)new BrushConverter().ConvertFromString(hex)!; brush.Freeze(); return brush; }

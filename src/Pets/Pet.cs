@@ -279,7 +279,7 @@ public sealed class Pet {
             if (!Airborne) { Rest = ground; ThrownByUser = false; }
             if (Math.Abs(Vx) > 25) Dir = Math.Sign(Vx);
             // Fast flight, above 250 in combined speed, shows the drag pose.
-            Pose = Math.Abs(Vx) + Math.Abs(Vy) > 250 ? Pose.Drag : Pose.Idle;
+            if (!Dead) Pose = Math.Abs(Vx) + Math.Abs(Vy) > 250 ? Pose.Drag : Pose.Idle;
             Hop = 0; Shake = 0;
             // Returning here means an airborne pet never walks or bobs.
             return;

@@ -604,7 +604,7 @@ public partial class PetWindow
                 vy = (last.Cursor.Y - first.Cursor.Y) / secs;
             }
         }
-        Pet.Throw(vx, vy, allowHop: true);
+        Pet.Throw(vx, vy, byUser: true);
     }
 
     protected override void OnMouseRightButtonUp(System.Windows.Input.MouseButtonEventArgs e)
