@@ -316,6 +316,8 @@ public sealed class PetManager : IDisposable
                 slot.Window.Show();
             });
         }
+        // Once the last pal is out, nobody is left inside to peep.
+        After(0.3 * out_.Count, basket.Emptied);
         // The basket stays 1.5 s after the last pal's exit before closing. For three pals it
         // closes at 2.5 s.
         After(0.3 * out_.Count + 1.6, () =>
@@ -375,7 +377,7 @@ public sealed class PetManager : IDisposable
         if (!_suspended) return;
         _suspended = false;
         // Only when PalsVisible is still on.
-        if (Visible) foreach (var slot in _slots) if (!slot.Window.IsVisible) slot.Window.Show();
+        if (Visible) foreach (var slot in _slots) if (!slot.Window.IsVisible && !_inBasket.Contains(slot)) slot.Window.Show();
         SeeToVisitors(false);
         UpdateHoop();
     }
@@ -445,7 +447,7 @@ public sealed class PetManager : IDisposable
         var s = _settings.Current;
 
         // Both lists sorted, so the comparison ignores order.
-        var wantedCrew = s.EnabledPals.OrderBy(x => x).ToList();
+        var wantedCrew = s.EnabledPals.Select(x => PalCatalog.Find(x)?.Name ?? x).OrderBy(x => x).ToList();
         var haveCrew = _slots.Where(x => x.Pet.Session is null).Select(x => x.Pet.Pal.Name).OrderBy(x => x).ToList();
 
         // A new scale or tag setting changes window sizes, so every pal is built again.
@@ -724,7 +726,7 @@ public sealed class PetManager : IDisposable
         }
         else
         {
-            _settings.Update(s => s.EnabledPals.RemoveAll(n => n.Equals(slot.Pet.Pal.Name, StringComparison.OrdinalIgnoreCase)));
+            _settings.Update(s => s.EnabledPals.RemoveAll(n => PalCatalog.Find(n)?.Name == slot.Pet.Pal.Name));
         }
         // Only if neither change handler took him already.
         if (_slots.Contains(slot)) RemoveNow(slot);
@@ -774,7 +776,7 @@ public sealed class PetManager : IDisposable
             foreach (var slot in _slots)
             {
                 slot.Pet.Dragging = false;
-                if (!slot.Window.IsVisible) slot.Window.Show();
+                if (!slot.Window.IsVisible && !_inBasket.Contains(slot)) slot.Window.Show();
             }
             CallBack();
         }
@@ -1063,7 +1065,7 @@ public sealed class PetManager : IDisposable
         menu.Items.Add(Item("Hide " + pet.Label, () =>
         {
             if (pet.Session is { } own) { _sessions.Remove(own.Id); return; }
-            _settings.Update(st => st.EnabledPals.RemoveAll(n => n.Equals(pet.Pal.Name, StringComparison.OrdinalIgnoreCase)));
+            _settings.Update(st => st.EnabledPals.RemoveAll(n => PalCatalog.Find(n)?.Name == pet.Pal.Name));
         }));
         menu.Items.Add(Item("Hide all pals", () => _settings.Update(st => st.PalsVisible = false)));
         menu.Items.Add(AddPalMenu());
