@@ -1,3 +1,4 @@
+using DeskPals.App.Pals;
 using DeskPals.App.Pets;
 
 namespace DeskPals.Tests;
@@ -106,5 +107,15 @@ public class PetsTests
         Assert.Equal("http://example.com/a", PetActions.NormalizeUrl("http://example.com/a"));
         Assert.All(new[] { "file:///C:/Windows/notepad.exe", "javascript://x", "ftp://example.com", "", null },
             bad => Assert.Null(PetActions.NormalizeUrl(bad)));
+    }
+
+    [Fact]
+    public void A_pal_is_found_by_any_casing_or_by_a_former_name()
+    {
+        Assert.Equal("Nerd", PalCatalog.Find("nerd")?.Name);
+        Assert.Equal("Trolly", PalCatalog.Find("Knoccs")?.Name);
+        Assert.True(PalCatalog.IsSessionPal("knoccs"));
+        Assert.False(PalCatalog.IsSessionPal("Nerd"));
+        Assert.Throws<ArgumentException>(() => PalCatalog.Get("Nobody"));
     }
 }
