@@ -447,7 +447,7 @@ public sealed class PetManager : IDisposable
         var s = _settings.Current;
 
         // Both lists sorted, so the comparison ignores order.
-        var wantedCrew = s.EnabledPals.Select(x => PalCatalog.Find(x)?.Name ?? x).OrderBy(x => x).ToList();
+        var wantedCrew = s.EnabledPals.OrderBy(x => x).ToList();
         var haveCrew = _slots.Where(x => x.Pet.Session is null).Select(x => x.Pet.Pal.Name).OrderBy(x => x).ToList();
 
         // A new scale or tag setting changes window sizes, so every pal is built again.
@@ -726,7 +726,7 @@ public sealed class PetManager : IDisposable
         }
         else
         {
-            _settings.Update(s => s.EnabledPals.RemoveAll(n => PalCatalog.Find(n)?.Name == slot.Pet.Pal.Name));
+            _settings.Update(s => s.EnabledPals.RemoveAll(n => n.Equals(slot.Pet.Pal.Name, StringComparison.OrdinalIgnoreCase)));
         }
         // Only if neither change handler took him already.
         if (_slots.Contains(slot)) RemoveNow(slot);
@@ -1065,7 +1065,7 @@ public sealed class PetManager : IDisposable
         menu.Items.Add(Item("Hide " + pet.Label, () =>
         {
             if (pet.Session is { } own) { _sessions.Remove(own.Id); return; }
-            _settings.Update(st => st.EnabledPals.RemoveAll(n => PalCatalog.Find(n)?.Name == pet.Pal.Name));
+            _settings.Update(st => st.EnabledPals.RemoveAll(n => n.Equals(pet.Pal.Name, StringComparison.OrdinalIgnoreCase)));
         }));
         menu.Items.Add(Item("Hide all pals", () => _settings.Update(st => st.PalsVisible = false)));
         menu.Items.Add(AddPalMenu());

@@ -52,8 +52,14 @@ public sealed class SettingsStore
         Changed?.Invoke();
     }
 
-    /// <summary>The free edition keeps only its free pals on the desk, whatever the file says.</summary>
-    private void Normalize() => Current.EnabledPals.RemoveAll(p => !Edition.PalIsFree(p));
+    /// <summary>The free edition keeps only its free pals on the desk, whatever the file says.
+    /// Each is kept under the catalog's name, so "nerd" or a former name matches its pal.</summary>
+    private void Normalize()
+    {
+        Current.EnabledPals.RemoveAll(p => !Edition.PalIsFree(p));
+        for (var i = 0; i < Current.EnabledPals.Count; i++)
+            Current.EnabledPals[i] = Pals.PalCatalog.Find(Current.EnabledPals[i])?.Name ?? Current.EnabledPals[i];
+    }
 
     private void Save()
     {

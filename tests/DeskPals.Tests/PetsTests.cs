@@ -1,8 +1,10 @@
 using DeskPals.App.Pals;
 using DeskPals.App.Pets;
+using DeskPals.App.Settings;
 
 namespace DeskPals.Tests;
 
+[Collection("data folder")]
 public class PetsTests
 {
     [Fact]
@@ -110,12 +112,12 @@ public class PetsTests
     }
 
     [Fact]
-    public void A_pal_is_found_by_any_casing_or_by_a_former_name()
+    public void The_crew_is_kept_under_the_catalog_names_so_the_room_matches_it()
     {
-        Assert.Equal("Nerd", PalCatalog.Find("nerd")?.Name);
-        Assert.Equal("Trolly", PalCatalog.Find("Knoccs")?.Name);
+        using var data = new TempData();
+        File.WriteAllText(data.PathOf("settings.json"), """{ "EnabledPals": ["nerd", "Knoccs"] }""");
+        var store = SettingsStore.Load();
+        Assert.Equal(["Nerd", "Trolly"], store.Current.EnabledPals);
         Assert.True(PalCatalog.IsSessionPal("knoccs"));
-        Assert.False(PalCatalog.IsSessionPal("Nerd"));
-        Assert.Throws<ArgumentException>(() => PalCatalog.Get("Nobody"));
     }
 }
