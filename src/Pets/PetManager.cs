@@ -316,6 +316,8 @@ public sealed class PetManager : IDisposable
                 slot.Window.Show();
             });
         }
+        // Once the last pal is out, nobody is left inside to peep.
+        After(0.3 * out_.Count, basket.Emptied);
         // The basket stays 1.5 s after the last pal's exit before closing. For three pals it
         // closes at 2.5 s.
         After(0.3 * out_.Count + 1.6, () =>
@@ -375,7 +377,7 @@ public sealed class PetManager : IDisposable
         if (!_suspended) return;
         _suspended = false;
         // Only when PalsVisible is still on.
-        if (Visible) foreach (var slot in _slots) if (!slot.Window.IsVisible) slot.Window.Show();
+        if (Visible) foreach (var slot in _slots) if (!slot.Window.IsVisible && !_inBasket.Contains(slot)) slot.Window.Show();
         SeeToVisitors(false);
         UpdateHoop();
     }
@@ -774,7 +776,7 @@ public sealed class PetManager : IDisposable
             foreach (var slot in _slots)
             {
                 slot.Pet.Dragging = false;
-                if (!slot.Window.IsVisible) slot.Window.Show();
+                if (!slot.Window.IsVisible && !_inBasket.Contains(slot)) slot.Window.Show();
             }
             CallBack();
         }
