@@ -1049,6 +1049,7 @@ public sealed class PetManager : IDisposable
         else if (pet.Pal.Name == "Nerd")
         {
             menu.Items.Add(Item("Notebook…", () => NotebookRequested?.Invoke()));
+            menu.Items.Add(Item("Tasks…", () => TasksRequested?.Invoke()));
         }
         else
         {
