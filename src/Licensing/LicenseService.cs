@@ -26,7 +26,7 @@ public static class LicenseService
     /// <summary>A test hands in its own server here, so no request leaves the machine.</summary>
     internal static Func<HttpMessageHandler>? TestHandler { get; set; }
 
-    /// <summary>Reads the stored record, with no network: a whole record gives the full edition, anything else the free one.</summary>
+    /// <summary>Reads the stored record, with no network: a whole record made on this PC gives the full edition, anything else the free one.</summary>
     public static void Load()
     {
         LicenseRecord? record = null;
@@ -35,7 +35,8 @@ public static class LicenseService
             if (File.Exists(RecordFile)) record = JsonSerializer.Deserialize<LicenseRecord>(File.ReadAllText(RecordFile));
         }
         catch (Exception ex) { Log.Error("Could not read the licence; this is the free edition", ex); }
-        Current = record is { Key.Length: > 0, InstanceId.Length: > 0 } ? record : null;
+        // The proof ties the record to this PC's code, so a copied or hand-written file unlocks nothing.
+        Current = record is { Key.Length: > 0, InstanceId.Length: > 0 } && record.Proof == ProofOf(record, KeptUid()) ? record : null;
         Edition.Set(Current is not null);
     }
 
@@ -113,6 +114,7 @@ public static class LicenseService
 
         // Only the key and the install number are kept; the answer's secret keys and token are not.
         var record = new LicenseRecord { ActivatedUtc = DateTime.UtcNow, Key = key, InstanceId = install };
+        record.Proof = ProofOf(record, Uid());
         try
         {
             Directory.CreateDirectory(AppPaths.SharedDir);
@@ -153,11 +155,7 @@ public static class LicenseService
     /// <summary>A random code made once for this PC, kept in device.uid, so removing uses the one activating did.</summary>
     private static string Uid()
     {
-        try
-        {
-            if (File.Exists(UidFile) && File.ReadAllText(UidFile).Trim() is { Length: 32 } kept) return kept;
-        }
-        catch (Exception ex) { Log.Error("Could not read device.uid", ex); }
+        if (KeptUid() is { } kept) return kept;
         var uid = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
         try
         {
@@ -167,6 +165,20 @@ public static class LicenseService
         catch (Exception ex) { Log.Error("Could not write device.uid", ex); }
         return uid;
     }
+
+    private static string? KeptUid()
+    {
+        try
+        {
+            if (File.Exists(UidFile) && File.ReadAllText(UidFile).Trim() is { Length: 32 } kept) return kept;
+        }
+        catch (Exception ex) { Log.Error("Could not read device.uid", ex); }
+        return null;
+    }
+
+    /// <summary>A hash of the key, the install number and this PC's code.</summary>
+    private static string ProofOf(LicenseRecord record, string? uid) =>
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(record.Key + "|" + record.InstanceId + "|" + uid)));
 
     /// <summary>A property as text, whether the server sent a string or a number.</summary>
     private static string? Text(JsonElement e, string name) =>

@@ -44,10 +44,14 @@ public static class Monitors
         if (monitor == IntPtr.Zero || !GetMonitorInfo(monitor, ref info)) return null;
         primary = (info.Flags & MONITORINFOF_PRIMARY) != 0;
         // Each screen has its own scale; the rectangle is divided by it.
-        double scale = GetDpiForMonitor(monitor, MDT_EFFECTIVE_DPI, out uint dpi, out _) == 0 ? dpi / 96.0 : SystemScale();
+        double scale = ScaleOf(monitor);
         var w = info.Work;
         return new Rect(w.Left / scale, w.Top / scale, (w.Right - w.Left) / scale, (w.Bottom - w.Top) / scale);
     }
+
+    /// <summary>A screen's own scale, pixels to device-independent units.</summary>
+    internal static double ScaleOf(IntPtr monitor) =>
+        GetDpiForMonitor(monitor, MDT_EFFECTIVE_DPI, out uint dpi, out _) == 0 ? dpi / 96.0 : SystemScale();
 
     private static double SystemScale() => SystemParameters.PrimaryScreenWidth > 0
         ? GetSystemMetrics(0) / SystemParameters.PrimaryScreenWidth

@@ -103,7 +103,8 @@ public class LicenceTests
         Assert.True(LicenseService.Accept(held.RootElement, "HELD-KEY").Ok);
         Assert.Equal("12345", LicenseService.Current?.InstanceId);
 
-        foreach (var broken in new[] { "{ not json", """{"Key":"HELD-KEY","InstanceId":""}""" })
+        // The last is whole but was not made on this PC: it carries no proof.
+        foreach (var broken in new[] { "{ not json", """{"Key":"HELD-KEY","InstanceId":""}""", """{"Key":"HELD-KEY","InstanceId":"12345"}""" })
         {
             File.WriteAllText(data.PathOf("license.json"), broken);
             LicenseService.Load();

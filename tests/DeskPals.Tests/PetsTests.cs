@@ -1,10 +1,7 @@
-using DeskPals.App.Pals;
 using DeskPals.App.Pets;
-using DeskPals.App.Settings;
 
 namespace DeskPals.Tests;
 
-[Collection("data folder")]
 public class PetsTests
 {
     [Fact]
@@ -109,15 +106,5 @@ public class PetsTests
         Assert.Equal("http://example.com/a", PetActions.NormalizeUrl("http://example.com/a"));
         Assert.All(new[] { "file:///C:/Windows/notepad.exe", "javascript://x", "ftp://example.com", "", null },
             bad => Assert.Null(PetActions.NormalizeUrl(bad)));
-    }
-
-    [Fact]
-    public void The_crew_is_kept_under_the_catalog_names_so_the_room_matches_it()
-    {
-        using var data = new TempData();
-        File.WriteAllText(data.PathOf("settings.json"), """{ "EnabledPals": ["nerd", "Knoccs"] }""");
-        var store = SettingsStore.Load();
-        Assert.Equal(["Nerd", "Trolly"], store.Current.EnabledPals);
-        Assert.True(PalCatalog.IsSessionPal("knoccs"));
     }
 }

@@ -35,10 +35,10 @@ public class SettingsTests
     }
 
     [Fact]
-    public void The_free_edition_keeps_only_its_free_pals_whatever_the_file_says()
+    public void The_free_edition_keeps_only_its_free_pals_whatever_the_file_says_under_their_catalog_names()
     {
         using var data = new TempData();
-        File.WriteAllText(data.PathOf("settings.json"), """{ "EnabledPals": ["Nerd", "Bumble", "Trolly"] }""");
+        File.WriteAllText(data.PathOf("settings.json"), """{ "EnabledPals": ["nerd", "Bumble", "Knoccs"] }""");
         var store = SettingsStore.Load();
         Assert.Equal(["Nerd", "Trolly"], store.Current.EnabledPals);
 
