@@ -488,7 +488,7 @@ public partial class App : Application
         // forget a newer one.
         w.Closed += (_, _) => { if (_intro == w) _intro = null; };
         w.PetHouseRequested += OpenPetHouse;
-        w.SettingsRequested += () => OpenSettings(SettingsTab.Pals);
+        w.SettingsRequested += () => OpenSettings(SettingsTab.Claude);
         if (tour) w.StartTour();
         w.Show();
     }

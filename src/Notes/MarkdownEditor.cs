@@ -52,6 +52,9 @@ internal sealed class MarkdownEditor : RichTextBox
             if (!HandleEnter()) EditingCommands.EnterParagraphBreak.Execute(null, this);
         };
         DataObject.AddPastingHandler(this, OnPaste);
+        // A list would lift its lines out of the one-paragraph-per-line page, and saving would lose them.
+        foreach (var list in new[] { EditingCommands.ToggleBullets, EditingCommands.ToggleNumbering })
+            CommandBindings.Add(new CommandBinding(list, (_, _) => { }));
 
         // The format bar the notebook's hint names: H1, H2, H3 and bold, beside the usual edits.
         ContextMenu = new ContextMenu();
@@ -376,8 +379,9 @@ internal sealed class MarkdownEditor : RichTextBox
             bitmap.EndInit();
             return new Image { Source = bitmap, MaxWidth = 480, Stretch = Stretch.Uniform };
         }
-        catch (Exception ex) when (ex is IOException or NotSupportedException)
+        catch (Exception)
         {
+            // A missing, locked or broken picture shows as its line only.
             return null;
         }
     }

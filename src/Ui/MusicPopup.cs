@@ -186,27 +186,9 @@ internal sealed class MusicPopup : PixelWindow
             BorderBrush = (Brush)FindResource("InkBrush"), BorderThickness = new Thickness(0, 0, 0, 4),
         };
 
-        Image prev = Pic(PlayerArt.Previous(true), 3);
-        Image next = Pic(PlayerArt.Next(true), 3);
-        _play.Cursor = _shuffle.Cursor = _repeat.Cursor = next.Cursor = prev.Cursor = Cursors.Hand;
-        prev.Margin = new Thickness(18, 0, 22, 0);
-        next.Margin = new Thickness(22, 0, 18, 0);
-        _shuffle.MouseLeftButtonUp += (_, _) => _p.ToggleShuffle();
-        _repeat.MouseLeftButtonUp += (_, _) => _p.CycleRepeat();
-        prev.MouseLeftButtonUp += (_, _) => _p.Previous();
-        next.MouseLeftButtonUp += (_, _) => _p.Next();
-        _play.MouseLeftButtonUp += (_, _) => _p.Toggle();
-        System.Windows.Automation.AutomationProperties.SetName(_play, "Play or pause");
-        StackPanel transport = new()
-        {
-            Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center,
-            Margin = new Thickness(0, 14, 0, 12),
-        };
-        transport.Children.Add(_shuffle);
-        transport.Children.Add(prev);
-        transport.Children.Add(_play);
-        transport.Children.Add(next);
-        transport.Children.Add(_repeat);
+        StackPanel transport = Transport(_p, _shuffle, _play, _repeat, true);
+        transport.HorizontalAlignment = HorizontalAlignment.Center;
+        transport.Margin = new Thickness(0, 14, 0, 12);
 
         // The meter reports a 0 to 1 fraction. The time is redrawn at once rather than waiting for
         // the next Progress event.
@@ -294,6 +276,28 @@ internal sealed class MusicPopup : PixelWindow
         }
 
         UpdateProgress();
+    }
+
+    /// <summary>
+    /// Shuffle, previous, play, next and repeat in a row, wired to the player; the Music page has
+    /// the same row. Without a player (a preview) the glyphs do nothing.
+    /// </summary>
+    internal static StackPanel Transport(MusicPlayer? p, Image shuffle, Image play, Image repeat, bool ink)
+    {
+        Image prev = Pic(PlayerArt.Previous(ink), 3);
+        Image next = Pic(PlayerArt.Next(ink), 3);
+        play.Cursor = shuffle.Cursor = repeat.Cursor = next.Cursor = prev.Cursor = Cursors.Hand;
+        prev.Margin = new Thickness(18, 0, 22, 0);
+        next.Margin = new Thickness(22, 0, 18, 0);
+        shuffle.MouseLeftButtonUp += (_, _) => p?.ToggleShuffle();
+        repeat.MouseLeftButtonUp += (_, _) => p?.CycleRepeat();
+        prev.MouseLeftButtonUp += (_, _) => p?.Previous();
+        next.MouseLeftButtonUp += (_, _) => p?.Next();
+        play.MouseLeftButtonUp += (_, _) => p?.Toggle();
+        System.Windows.Automation.AutomationProperties.SetName(play, "Play or pause");
+        StackPanel transport = new() { Orientation = Orientation.Horizontal };
+        foreach (Image glyph in new[] { shuffle, prev, play, next, repeat }) transport.Children.Add(glyph);
+        return transport;
     }
 
     /// <summary>One numbered song; the Music page lists its songs with these rows too.</summary>

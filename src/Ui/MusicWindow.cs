@@ -87,19 +87,8 @@ internal sealed class MusicWindow : PixelWindow
         dj.Children.Add(_dot);
         dj.Children.Add(MusicPopup.Pic(PlayerArt.Booth(), 4));
 
-        Image prev = MusicPopup.Pic(PlayerArt.Previous(), 3);
-        Image next = MusicPopup.Pic(PlayerArt.Next(), 3);
-        _play.Cursor = _shuffle.Cursor = _repeat.Cursor = next.Cursor = prev.Cursor = Cursors.Hand;
-        prev.Margin = new Thickness(18, 0, 22, 0);
-        next.Margin = new Thickness(22, 0, 18, 0);
-        _shuffle.MouseLeftButtonUp += (_, _) => _p?.ToggleShuffle();
-        _repeat.MouseLeftButtonUp += (_, _) => _p?.CycleRepeat();
-        prev.MouseLeftButtonUp += (_, _) => _p?.Previous();
-        next.MouseLeftButtonUp += (_, _) => _p?.Next();
-        _play.MouseLeftButtonUp += (_, _) => _p?.Toggle();
-        AutomationProperties.SetName(_play, "Play or pause");
-        StackPanel transport = new() { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        foreach (Image glyph in new[] { _shuffle, prev, _play, next, _repeat }) transport.Children.Add(glyph);
+        StackPanel transport = MusicPopup.Transport(_p, _shuffle, _play, _repeat, false);
+        transport.VerticalAlignment = VerticalAlignment.Center;
 
         _seek.Moved += v =>
         {

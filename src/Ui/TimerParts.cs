@@ -15,7 +15,7 @@ internal static class TimerParts
         var face = new StackPanel();
         face.Children.Add(Text(number, 22, pixel: true));
         face.Children.Add(Text(unit, 11, pixel: true));
-        return Named(new Button { Content = face, Background = Colour(colourHex), ToolTip = toolTip,
+        return Named(new Button { Content = face, Background = Meter.Hex(colourHex), ToolTip = toolTip,
             Margin = new Thickness(3), Padding = new Thickness(6, 4, 6, 6) }, automationName);
     }
 
@@ -25,7 +25,7 @@ internal static class TimerParts
         var face = new StackPanel { Orientation = Orientation.Horizontal };
         face.Children.Add(Picture(SpriteFactory.Get(PalCatalog.Get(pal))[Pose.Idle], 32));
         face.Children.Add(Text(caption, 14, pixel: true));
-        return Named(new Button { Content = face, Background = Colour(colourHex),
+        return Named(new Button { Content = face, Background = Meter.Hex(colourHex),
             Margin = new Thickness(3), Padding = new Thickness(6, 4, 8, 4) }, name);
     }
 
@@ -66,6 +66,4 @@ internal static class TimerParts
         RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.NearestNeighbor);
         return image;
     }
-
-    private static SolidColorBrush Colour(string hex) => new((Color)ColorConverter.ConvertFromString(hex));
 }

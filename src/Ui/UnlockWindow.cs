@@ -278,6 +278,10 @@ internal sealed class UnlockWindow : PixelWindow
         // _status is a direct child of _body in both layouts, so clearing detaches it before it is
         // appended again below.
         _body.Children.Clear();
+        // The other reused controls sit in panels of the last layout, which they leave first, or
+        // adding them to the new one throws.
+        foreach (var reused in new FrameworkElement[] { _face, _phrase, _key, _activate, _remove, _get, _notNow })
+            (reused.Parent as Panel)?.Children.Remove(reused);
 
         if (Edition.IsFull)
         {
