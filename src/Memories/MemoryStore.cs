@@ -321,7 +321,6 @@ public sealed class MemoryStore
     public BitmapSource? LoadOriginal(Memory memory, int width = 0)
     {
         if (memory.Video) return null;
-        if (_samples is not null) return _samples.GetValueOrDefault(memory.Id);
         // A picture that was never edited has no separate original, so the current file is used.
         return LoadFile(File.Exists(OriginalPath(memory)) ? OriginalPath(memory) : PathOf(memory), width);
     }

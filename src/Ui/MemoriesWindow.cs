@@ -624,7 +624,7 @@ internal sealed class MemoriesWindow : PixelWindow
 
     private static double TiltOf(Memory m)
     {
-        int hash = m.Id.GetHashCode() & int.MaxValue;
+        int hash = Math.Abs(m.Id.GetHashCode());
         // The tilt comes from the id's hash, so the same moment keeps the same angle for as long
         // as the app runs. The size is 3.5 plus 0.8 times (hash mod 6), which gives 3.5 to 7.5
         // degrees, and bit 0 of hash/7 picks the sign. For example, hash 25 gives 3.5 + 1*0.8 =
@@ -742,7 +742,7 @@ internal sealed class MemoriesWindow : PixelWindow
         {
             // The id's hash picks which diagonal gets the tape, so each moment keeps its pattern
             // as long as the hash does.
-            bool flip = (id.GetHashCode() & int.MaxValue) % 2 == 0;
+            bool flip = Math.Abs(id.GetHashCode()) % 2 == 0;
             // Tape 1 is one strip across the top. 2 or 3 give two opposite corners, 4 or more all
             // four, and 0 or less none.
             if (tape == 1)

@@ -171,7 +171,7 @@ public partial class SettingsWindow : PixelWindow
             });
         };
 
-        var version = TrayHost.VersionText;
+        var version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "0.0.0";
         VersionTag.Content = "VERSION " + version;
 
         StyleLicenceButton();

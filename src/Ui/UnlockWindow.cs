@@ -476,11 +476,11 @@ internal sealed class UnlockWindow : PixelWindow
         }
 
         _remove.IsEnabled = false;
-        // Build redraws from the edition state either way; a failure keeps the key and says why.
-        var (ok, message) = await LicenseService.DeactivateAsync();
+        // The success flag is ignored; Build redraws from the edition state either way.
+        var (_, message) = await LicenseService.DeactivateAsync();
         _remove.IsEnabled = true;
         Build();
-        Say(message, !ok);
+        Say(message, false);
     }
 
     private void Say(string text, bool error)

@@ -21,12 +21,14 @@ internal static class Visitors
 
     static Visitors()
     {
-        // This subscription is made once, when Visitors is first used. Changed may come from
-        // another thread, and Clear touches the windows.
-        Edition.Changed += () => Application.Current?.Dispatcher.BeginInvoke(() =>
+        // This subscription is made once, when Visitors is first used.
+        Edition.Changed += () =>
         {
-            if (Edition.IsFull) Clear();
-        });
+            // Clear touches the windows, so a change raised on another thread waits for the UI one.
+            if (Application.Current?.Dispatcher is { } ui && !ui.CheckAccess())
+                ui.BeginInvoke(() => { if (Edition.IsFull) Clear(); });
+            else if (Edition.IsFull) Clear();
+        };
     }
 
     public static event Action? Changed;

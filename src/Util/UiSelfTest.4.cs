@@ -54,6 +54,17 @@ internal static partial class UiSelfTest
             return (NoteWindow)hidden(new NoteWindow(store, desk));
         }
 
+        string ReadTasks(NoteStore store)
+        {
+            // A missing tasks file reads the same as an empty one.
+            if (!File.Exists(store.TasksFile))
+            {
+                return "";
+            }
+
+            return File.ReadAllText(store.TasksFile);
+        }
+
         bool IsPlantReminder(Reminder r)
         {
             // Exact match in local time. With tomorrow at midnight, the due time must be 17:30

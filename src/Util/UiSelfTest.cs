@@ -1070,6 +1070,13 @@ internal static partial class UiSelfTest
         var pauses = 0;
         // Stands in for the recorder, which answers a pause by flipping the sign.
         voiceSign.PausePressed += () => { pauses++; voiceSign.Show(!voiceSign.Paused); };
+
+        void OnFinished()
+        {
+            // A finish adds to the same counter as a stop, so stops cannot tell the two apart.
+            stops++;
+        }
+
         Press(voiceSign.PauseButton);
         var frozen = voiceSign.WaveHeights;
         voiceSign.Update(TimeSpan.FromSeconds(65), 0.9f);
