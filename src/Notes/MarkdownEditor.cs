@@ -29,6 +29,9 @@ internal sealed class MarkdownEditor : RichTextBox
     // Set while the editor restyles or loads, so its own changes are not taken for typing.
     private bool _styling;
 
+    // The text Markdown last gave out: a page body, whose title the notebook has taken off already.
+    private static string? _lastRead;
+
     public MarkdownEditor(string? noteFile = null)
     {
         NoteFile = noteFile ?? "";
@@ -97,7 +100,7 @@ internal sealed class MarkdownEditor : RichTextBox
         {
             var lines = Paragraphs.Select(TextOf).ToList();
             if (lines.Count > 0 && lines[^1].Length == 0) lines.RemoveAt(lines.Count - 1);
-            return string.Concat(lines.Select(l => l + Environment.NewLine));
+            return _lastRead = string.Concat(lines.Select(l => l + Environment.NewLine));
         }
         set
         {
@@ -159,18 +162,20 @@ internal sealed class MarkdownEditor : RichTextBox
             : null;
 
     /// <summary>
-    /// The headings in order, leaving out a `# ` title on the first written line (the notebook
-    /// shows that apart). With timed, `- **10:54** ## x` counts as a heading too.
+    /// The headings in order, leaving out a `# ` title on the first written line of a file (the
+    /// notebook shows that apart); a body read from an editor has none. With timed,
+    /// `- **10:54** ## x` counts as a heading too.
     /// </summary>
     public static IReadOnlyList<(int Level, string Name)> Headings(string markdown, bool timed) =>
-        HeadingLines((markdown ?? "").Replace("\r\n", "\n").Split('\n'), timed).Select(h => (h.Level, h.Name)).ToList();
+        HeadingLines((markdown ?? "").Replace("\r\n", "\n").Split('\n'), timed, !ReferenceEquals(markdown, _lastRead))
+            .Select(h => (h.Level, h.Name)).ToList();
 
-    private static IEnumerable<(int Index, int Level, string Name)> HeadingLines(IReadOnlyList<string> lines, bool timed)
+    private static IEnumerable<(int Index, int Level, string Name)> HeadingLines(IReadOnlyList<string> lines, bool timed, bool titled)
     {
         var first = lines.ToList().FindIndex(l => l.Trim().Length > 0);
         for (var i = 0; i < lines.Count; i++)
         {
-            if (i == first && lines[i].StartsWith("# ", StringComparison.Ordinal)) continue;
+            if (titled && i == first && lines[i].StartsWith("# ", StringComparison.Ordinal)) continue;
             if (Heading(lines[i], timed) is { } h) yield return (i, h.Level, h.Name);
         }
     }
@@ -184,7 +189,7 @@ internal sealed class MarkdownEditor : RichTextBox
     /// <summary>Brings the index-th heading, as Headings counts them, to the top with the caret on it.</summary>
     public void ScrollToHeading(int index)
     {
-        var lines = HeadingLines(Paragraphs.Select(TextOf).ToList(), TimeColumn).Select(h => h.Index).ToList();
+        var lines = HeadingLines(Paragraphs.Select(TextOf).ToList(), TimeColumn, false).Select(h => h.Index).ToList();
         if (index < 0 || index >= lines.Count || Paragraphs.ElementAtOrDefault(lines[index]) is not { } p) return;
         CaretPosition = p.ContentStart;
         ScrollToVerticalOffset(VerticalOffset + p.ContentStart.GetCharacterRect(LogicalDirection.Forward).Top - 8);

@@ -9,7 +9,8 @@ namespace DeskPals.App.Util;
 internal sealed class PasswordWatcher : IDisposable
 {
     private readonly Func<bool> _enabled;
-    private AutomationFocusChangedEventHandler? _handler;
+    private Thread? _thread;
+    private ManualResetEventSlim? _stop;
     private volatile bool _inPassword;
 
     public PasswordWatcher(Func<bool> enabled) => _enabled = enabled;
@@ -21,23 +22,34 @@ internal sealed class PasswordWatcher : IDisposable
 
     public void Start()
     {
-        if (_handler is not null) return;
-        _handler = (sender, _) =>
+        if (_thread is not null) return;
+        // The focus also moves through the app's own windows, so UI Automation wants the handler
+        // added on a thread that is not a UI thread, and removed on that same thread.
+        var stop = _stop = new ManualResetEventSlim();
+        _thread = new Thread(() =>
         {
-            // With the gate shut, the focused box is not looked at, and shut eyes open again.
-            var shut = _enabled() && IsPassword(() => sender as AutomationElement);
-            if (shut == _inPassword) return;
-            _inPassword = shut;
-            Changed?.Invoke(shut);
-        };
-        Automation.AddAutomationFocusChangedEventHandler(_handler);
+            AutomationFocusChangedEventHandler handler = (sender, _) =>
+            {
+                // With the gate shut, the focused box is not looked at, and shut eyes open again.
+                var shut = _enabled() && IsPassword(() => sender as AutomationElement);
+                if (shut == _inPassword) return;
+                _inPassword = shut;
+                Changed?.Invoke(shut);
+            };
+            Automation.AddAutomationFocusChangedEventHandler(handler);
+            stop.Wait();
+            Automation.RemoveAutomationFocusChangedEventHandler(handler);
+        }) { IsBackground = true, Name = "Password watcher" };
+        _thread.Start();
     }
 
     public void Dispose()
     {
-        if (_handler is null) return;
-        Automation.RemoveAutomationFocusChangedEventHandler(_handler);
-        _handler = null;
+        if (_thread is null) return;
+        _stop!.Set();
+        _thread.Join();
+        _stop.Dispose();
+        _thread = null;
     }
 
     /// <summary>Whether the box that has the keyboard focus right now is a password field.</summary>
