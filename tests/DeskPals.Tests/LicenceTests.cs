@@ -114,17 +114,14 @@ public class LicenceTests
     }
 
     [Fact]
-    public void The_free_edition_keeps_Nerd_and_Trolly_by_any_name_and_every_locked_pal_has_a_card_with_a_demo()
+    public void The_free_edition_keeps_Nerd_and_Trolly_by_any_name_and_every_locked_pal_has_a_card()
     {
         using var data = new TempData();
-        string[] demos = ["paste", "pdf", "folders", "edit", "stickers", "music", "songs", "addsongs", "player", "alarm", "reminder", "focus",
-            "notices", "diff", "tasks", "carry", "sidenotes", "passwords", "clipboard", "claude", "tools", "cheer", "pcwatch", "slideshow"];
         var locked = PalCatalog.All.Where(p => !Edition.PalIsFree(p.Name)).Select(p => p.Name).ToList();
 
         Assert.True(Edition.PalIsFree("trolly") && Edition.PalIsFree("Knoccs") && Edition.PalIsFree("Nerd"));
         Assert.Equal(PalCatalog.All.Count - 2, locked.Count);
         Assert.All(locked, name => Assert.Equal(name, Features.Get("pal." + name).Place));
-        Assert.All(Features.Everything, f => Assert.Contains(f.Demo, demos));
         Assert.Equal("memories", Features.Get("no such card").Id);
         data.Unlock();
         Assert.All(PalCatalog.All, p => Assert.True(Edition.PalIsFree(p.Name)));

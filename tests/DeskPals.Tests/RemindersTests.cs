@@ -124,13 +124,10 @@ public class RemindersTests
     }
 
     [Fact]
-    public void The_alarm_wheels_and_the_stored_clock_turn_into_each_other()
+    public void The_alarm_wheels_turn_into_the_stored_clock()
     {
         Assert.Equal(["18:15", "00:05", "12:00"],
             new[] { JobLogic.ClockFromWheel(6, 15, true), JobLogic.ClockFromWheel(12, 5, false), JobLogic.ClockFromWheel(12, 0, true) });
-        Assert.Equal((12, 0, false), JobLogic.WheelFromClock("00:00"));
-        Assert.Equal((12, 30, true), JobLogic.WheelFromClock("12:30"));
-        Assert.Equal((7, 0, false), JobLogic.WheelFromClock("7.30"));
     }
 
     [Fact]

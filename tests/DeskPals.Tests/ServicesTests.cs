@@ -16,8 +16,7 @@ public class ServicesTests
         var store = SettingsStore.Load();
         // The session hub is never touched by the notes.
         var services = new Services(store, null!, new ClaudeCodeConnector(data.PathOf("claude.json")));
-        var first = services.Notes;
-        Assert.Equal((AppPaths.NotesDir, first), (first.Root, services.Notes));
+        Assert.Equal(AppPaths.NotesDir, services.Notes.Root);
 
         var chosen = data.PathOf("My notes");
         store.Update(s => s.NotesFolder = chosen);

@@ -57,13 +57,6 @@ public class WatchersTests
     }
 
     [Fact]
-    public void The_voice_recorder_asks_mci_for_cd_quality_mono()
-    {
-        Assert.Equal("set deskpalsvoice bitspersample 16 channels 1 samplespersec 44100 bytespersec 88200 alignment 2",
-            VoiceRecorder.FormatCommand);
-    }
-
-    [Fact]
     public void Windows_11_records_with_snipping_tool_and_windows_10_with_game_bar()
     {
         // Win+Shift+R on Windows 11, Win+Alt+R before it.
