@@ -23,7 +23,7 @@ public static partial class NoteSuggester
     private static partial Regex Secret();
 
     /// <summary>"buy milk" / "remind me tomorrow" / a "- [ ] " line / a mention of a deadline-ish date.</summary>
-    [GeneratedRegex(@"^\s*([-*]\s*)?(\[ \]|todo|to-do|task|remind|need to|buy|call|email|fix|send|finish)\b|\b\d{1,2}[/-]\d{1,2}([/-]\d{2,4})?\b|\b(tomorrow|tonight|monday|tuesday|wednesday|thursday|friday|saturday|sunday|deadline|due)\b",
+    [GeneratedRegex(@"^\s*([-*]\s*)?(\[ \]|(todo|to-do|task|remind|need to|buy|call|email|fix|send|finish)\b)|\b\d{1,2}[/-]\d{1,2}([/-]\d{2,4})?\b|\b(tomorrow|tonight|monday|tuesday|wednesday|thursday|friday|saturday|sunday|deadline|due)\b",
         RegexOptions.IgnoreCase)]
     private static partial Regex Task();
 }

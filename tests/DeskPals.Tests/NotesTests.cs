@@ -111,6 +111,7 @@ public class NotesTests
 
     [Theory]
     [InlineData("buy milk on the way home", NoteCategory.Task)]
+    [InlineData("- [ ] water the plants", NoteCategory.Task)]
     [InlineData("the wifi password is hunter2", NoteCategory.Password)]
     [InlineData("lovely walk in the park", null)]
     public void Nerd_suggests_a_category_for_a_line(string line, NoteCategory? expected) =>
