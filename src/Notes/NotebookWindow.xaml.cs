@@ -463,7 +463,7 @@ public partial class NotebookWindow : PixelWindow
     string _dayFile;
     string _file = "", _savedText = "";
     DateTime _stamp;
-    bool _revealed, _loading;
+    bool _revealed, _loading, _unread;
     internal readonly Button CalendarButton = new()
     {
         Width = 46,
@@ -970,7 +970,14 @@ public partial class NotebookWindow : PixelWindow
         {
             Editor.DatedTasks = _page == NotebookPage.Tasks;
             // Hidden passwords, the side notes page and a missing file all load as empty text.
-            var text = Hidden || sticky || !File.Exists(_file) ? "" : SafeRead(_file);
+            var text = "";
+            _unread = false;
+            if (!(Hidden || sticky) && File.Exists(_file))
+            {
+                try { text = File.ReadAllText(_file); }
+                // A note that cannot be read right now is never written over until it has been read.
+                catch (IOException) { _unread = true; }
+            }
             _dayHeading = "";
             if (_page is NotebookPage.Today or NotebookPage.Day)
                 text = SplitHeading(text);
@@ -980,9 +987,10 @@ public partial class NotebookWindow : PixelWindow
             _savedText = Editor.Markdown;
             // A missing file gets DateTime.MinValue, the same value the poller uses, so no reload
             // is triggered.
-            _stamp = File.Exists(_file) ? File.GetLastWriteTimeUtc(_file) : DateTime.MinValue;
+            _stamp = File.Exists(_file) && !_unread ? File.GetLastWriteTimeUtc(_file) : DateTime.MinValue;
         }
         finally { _loading = false; }
+        if (_unread) SavedText.Text = "Could not read the note";
         // A new page starts with no typed lines, no card and no bells.
         RemindersForNewPage();
         ShowDayHeading();
@@ -1051,8 +1059,10 @@ public partial class NotebookWindow : PixelWindow
             CommitStickies();
             return;
         }
-        // Nothing is written for hidden passwords or before the first Load has set a file.
-        if (Hidden || _file.Length == 0) return;
+        // Nothing is written for hidden passwords, for a note that could not be read, or before
+        // the first Load has set a file.
+        if (_unread) SavedText.Text = "Could not read the note";
+        if (Hidden || _unread || _file.Length == 0) return;
         var text = Editor.Markdown;
         // Unchanged text is never written, so an idle autosave does not touch the file's time.
         if (text == _savedText) return;
@@ -1924,7 +1934,7 @@ public partial class NotebookWindow : PixelWindow
         // heading are dropped.
         var lines = text.Replace("\r\n", "\n").Split('\n').ToList();
         var start = lines.FindIndex(l => l.Trim().Length > 0);
-        if (start < 0 || !lines[start].StartsWith("# ", StringComparison.Ordinal)) return text;
+        if (start < 0 || !lines[start].StartsWith("# ", StringComparison.Ordinal) || lines[start].TrimEnd().Length <= 2) return text;
         _dayHeading = lines[start].TrimEnd();
         lines.RemoveRange(0, start + 1);
         while (lines.Count > 0 && lines[0].Trim().Length == 0) lines.RemoveAt(0);
