@@ -510,7 +510,9 @@ public partial class PetHouseWindow : PixelWindow
         var key = e.Key;
         notched.MouseLeftButtonUp += (_, _) =>
         {
-            // The pal on the desk wins the spotlight back.
+            // The pal on the desk wins the spotlight back. Focus leaves the boxes first, so text
+            // being typed is saved for the pet it was typed for.
+            Keyboard.ClearFocus();
             _absentSelected = null;
             _selected = key;
             Refresh();
@@ -602,6 +604,7 @@ public partial class PetHouseWindow : PixelWindow
             _absentSelected == name,
             () =>
             {
+                Keyboard.ClearFocus();
                 _services.Settings.Update(s =>
                 {
                     // Added at most once, whatever the case of a saved name.
@@ -633,7 +636,7 @@ public partial class PetHouseWindow : PixelWindow
                 s.PalsVisible = true;
             });
         },
-        () => { _absentSelected = null; _selected = e.Key; Refresh(); });
+        () => { Keyboard.ClearFocus(); _absentSelected = null; _selected = e.Key; Refresh(); });
 
     /// <summary>The card every row shares: its fill, a thick ink border and a thicker ink edge
     /// under the bottom.</summary>
