@@ -859,13 +859,22 @@ public partial class SettingsWindow : PixelWindow
         // Runs outside the try, and the message it returns is discarded. LoadValues below rereads
         // the real state into the checkbox.
         StartupRegistration.Set(false);
+        var incomplete = false;
         try
         {
             if (Directory.Exists(AppPaths.LogDir))
             {
                 foreach (var file in Directory.EnumerateFiles(AppPaths.LogDir))
                 {
-                    File.Delete(file);
+                    try
+                    {
+                        File.Delete(file);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error("Could not delete " + file, ex);
+                        incomplete = true;
+                    }
                 }
             }
 
@@ -884,6 +893,7 @@ public partial class SettingsWindow : PixelWindow
         catch (Exception e)
         {
             Log.Error("Could not clear everything", e);
+            incomplete = true;
         }
 
         // Some fields come from a fresh AppSettings and the rest are set to fixed values here.
@@ -920,6 +930,11 @@ public partial class SettingsWindow : PixelWindow
         LoadValues();
         RefreshNotes();
         RefreshPrivacyText();
+        if (incomplete)
+        {
+            PixelDialog.Info(this, "Delete my data",
+                "Some files could not be deleted, for example a log file that is still in use. The rest was cleared. You can delete what is left from the log folder.");
+        }
     }
 
     // The licence button: an open lock and its words, with room so neither is squashed.
