@@ -57,10 +57,10 @@ public sealed class Pet {
         // A shake while already sick or dead neither extends the 7 seconds nor repeats the line.
         if (Dead || _sickLeft > 0) return;
         _sickLeft = 7;
-        Spoked("Whoa... too much shaking!");
+        Speak("Whoa... too much shaking!");
     }
 
-    void Spoked(string line) => Spoke?.Invoke(this, line, 3);
+    void Speak(string line) => Spoke?.Invoke(this, line, 3);
 
     /// <summary>Some of the pals are best off in the air.</summary>
     public bool Floats => Pal.Name == "Boo";

@@ -231,11 +231,11 @@ public sealed class PetManager : IDisposable
     /// <summary>Where a pal stands before jumping into the basket.</summary>
     private double FocusStandingX()
     {
-        var window = _metrics.WinW;
-        var inside = _basket?.CenterX ?? 0;
+        var width = _metrics.WinW;
+        var basketX = _basket?.CenterX ?? 0;
         // Left edge for a window whose centre stands 72 px left of the basket's centre. FocusStep
         // launches from there once within 12 px.
-        return inside - window / 2 - 72;
+        return basketX - width / 2 - 72;
     }
 
     /// <summary>
@@ -1227,8 +1227,8 @@ public sealed class PetManager : IDisposable
             RideTaskbar(floors);
             var env = MakeEnvironment(floors);
             var moved = false;
-            var walking = false;
-            var jarring = _focus;
+            var thrown = false;
+            var fullRate = _focus;
             var scaleNow = _metrics.Scale;
             // Crew slots come first, then visitors, in one index.
             for (var idx = 0; idx < _slots.Count + _visitors.Count; idx++)
@@ -1248,7 +1248,7 @@ public sealed class PetManager : IDisposable
                 // A pal thrown by the user may score on the hoop.
                 if (pet.ThrownByUser && pet.Airborne)
                 {
-                    walking = true;
+                    thrown = true;
                     if (_hoop is not null) CheckHoop(slot);
                 }
 
@@ -1298,7 +1298,7 @@ public sealed class PetManager : IDisposable
                 }
             }
 
-                if (pet.Airborne) jarring = true;
+                if (pet.Airborne) fullRate = true;
 
                 // The tag side is checked four times a second.
                 if (_metrics.ShowTag && now - slot.LastTagCheck >= 0.25)
@@ -1313,16 +1313,16 @@ public sealed class PetManager : IDisposable
                 {
                     // Snaps to whole multiples of the scale, so a pal never sits between his art
                     // pixels. With scale 4, X 101.3 rounds to 25 × 4 = 100.
-                    var ml = Math.Round((pet.X + pet.Shake) / scaleNow) * scaleNow;
-                    var mt = Math.Round(pet.Y / scaleNow) * scaleNow;
+                    var snappedLeft = Math.Round((pet.X + pet.Shake) / scaleNow) * scaleNow;
+                    var snappedTop = Math.Round(pet.Y / scaleNow) * scaleNow;
                     // LastLeft/LastTop start as NaN, so the first tick always places the window.
                     // After that, a pal who stays on the same grid spot costs no window move.
-                    if (ml != slot.LastLeft || mt != slot.LastTop)
+                    if (snappedLeft != slot.LastLeft || snappedTop != slot.LastTop)
                     {
-                        slot.Window.Left = ml;
-                        slot.Window.Top = mt;
-                        slot.LastLeft = ml;
-                        slot.LastTop = mt;
+                        slot.Window.Left = snappedLeft;
+                        slot.Window.Top = snappedTop;
+                        slot.LastLeft = snappedLeft;
+                        slot.LastTop = snappedTop;
                         changed = true;
                     }
                 }
@@ -1342,10 +1342,10 @@ public sealed class PetManager : IDisposable
 
             // 16 ms while anyone is in the air or focus mode runs. 33 ms while a drag, hoop or
             // trash is up or any window moved this tick. Otherwise 100 ms.
-            SetRate(jarring ? 16 : _dragging || _hoop is not null || _trash is not null || moved ? 33 : 100);
+            SetRate(fullRate ? 16 : _dragging || _hoop is not null || _trash is not null || moved ? 33 : 100);
 
             // The hoop goes once no drag or throw is under way.
-            if (_hoop is not null && !_dragging && !walking && now > _hoopHoldUntil) CloseHoop();
+            if (_hoop is not null && !_dragging && !thrown && now > _hoopHoldUntil) CloseHoop();
 
             // Topmost windows can slip behind the taskbar, so every ten seconds they
             // are put back on top. The taskbar is looked at first.
@@ -1387,7 +1387,7 @@ public sealed class PetManager : IDisposable
         slot.Pet.Cool(14);
         Say(slot, "Say cheese!", BubbleKind.Info, 3, null);
 
-        var actions = new List<(BitmapSource Icon, string Tip, string Left, Action Do)>
+        var actions = new List<(BitmapSource Icon, string Tip, string Face, Action Click)>
         {
             (RadialMenuWindow.Camera, "Screenshot: drag to choose an area (Windows Snipping)", "BlueBrush",
              () => Later(() => Native.Chord(new ushort[] { 0x5B, 0x10, 0x53 }))),
@@ -1865,16 +1865,16 @@ public sealed class PetManager : IDisposable
             env.MinX, env.MaxX);
         // How far he must rise to stand on the note, plus a 40 px margin above its top. At 80 or
         // less the hop is not made.
-        var drop = pet.Rest - groundY + 40;
-        // The rise speed is the square root of 2 × 1875 × drop (2 × 2500 × 0.75 = 3750), so a
-        // launch at this speed tops out about 40 px above the note under G. For example, a drop of
-        // 240 gives √900000 ≈ 949 px/s. A drop over 600 pushes this past 1500, and that case is
+        var climb = pet.Rest - groundY + 40;
+        // The rise speed is the square root of 2 × 1875 × climb (2 × 2500 × 0.75 = 3750), so a
+        // launch at this speed tops out about 40 px above the note under G. For example, a climb of
+        // 240 gives √900000 ≈ 949 px/s. A climb over 600 pushes this past 1500, and that case is
         // placed instead.
-        var apex = Math.Sqrt(2 * 2500 * 0.75 * Math.Max(drop, 1));
+        var speed = Math.Sqrt(2 * 2500 * 0.75 * Math.Max(climb, 1));
         const double G = 1875;
-        // Held, already in the air, too small a rise (drop 80 or less) or too big a one (apex over
-        // 1500, that is drop over 600): he is placed on the note, with no hop.
-        if (pet.Dragging || pet.Airborne || drop <= 80 || apex > 1500)
+        // Held, already in the air, too small a rise (climb 80 or less) or too big a one (speed over
+        // 1500, that is climb over 600): he is placed on the note, with no hop.
+        if (pet.Dragging || pet.Airborne || climb <= 80 || speed > 1500)
         {
             // Held, already in the air, or not a hop worth making: put on the note at once.
             pet.Platform = board;
@@ -1882,11 +1882,11 @@ public sealed class PetManager : IDisposable
             return;
         }
         pet.Platform = null;
-        // Time to the top (apex / G) plus the time to fall the last 40 px onto the note. With apex
+        // Time to the top (speed / G) plus the time to fall the last 40 px onto the note. With speed
         // 949 that is 0.506 + √(80/1875) ≈ 0.506 + 0.207 ≈ 0.71 s. The sideways speed then covers
         // the gap in that time, scaled up by 1.07.
-        var flight = apex / G + Math.Sqrt(2 * 40 / G);
-        pet.Throw((standX - pet.X) / flight * 1.07, -apex, false);
+        var flight = speed / G + Math.Sqrt(2 * 40 / G);
+        pet.Throw((standX - pet.X) / flight * 1.07, -speed, false);
         slot.Hopping = true;
         slot.HopX = standX;
         slot.HopDeadline = _clock.Elapsed.TotalSeconds + 2.5;

@@ -138,7 +138,7 @@ public partial class PetWindow
         _tagH    = metrics.TagH;
         NameTag.Visibility = metrics.ShowTag ? Visibility.Visible : Visibility.Collapsed;
         SetLabel(pet.Label);
-        BuildSparkles(metrics);
+        BuildOverlay(metrics);
         BuildTooltip(pet);
 
         // MakeOverlay needs the window handle, which exists only from SourceInitialized on.
@@ -340,7 +340,7 @@ public partial class PetWindow
 
     /// <summary>Wraps the window's content in a grid with an overlay canvas on top, which carries
     /// the smoke, props, notes and sparkles.</summary>
-    void BuildSparkles(PetMetrics metrics)
+    void BuildOverlay(PetMetrics metrics)
     {
         // The XAML content must leave the window before it can be added to the grid, since an
         // element can have only one parent. This needs InitializeComponent to have run first so

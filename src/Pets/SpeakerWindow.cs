@@ -45,11 +45,11 @@ internal sealed class SpeakerWindow : Window
     private static string[] Body(string[] cone)
     {
         // Frame on top, two cones side by side, frame at the bottom.
-        var flare = new List<string> { "kkkkkkkkkkkkkkkk", "kddddddddddddddk" };
-        flare.AddRange(cone.Select(c => "kd" + c + "dd" + c + "dk"));
-        flare.Add("kddddddddddddddk");
-        flare.Add("kkkkkkkkkkkkkkkk");
-        return flare.ToArray();
+        var rows = new List<string> { "kkkkkkkkkkkkkkkk", "kddddddddddddddk" };
+        rows.AddRange(cone.Select(c => "kd" + c + "dd" + c + "dk"));
+        rows.Add("kddddddddddddddk");
+        rows.Add("kkkkkkkkkkkkkkkk");
+        return rows.ToArray();
     }
 
     /// <summary>
