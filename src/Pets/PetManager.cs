@@ -538,8 +538,7 @@ public sealed class PetManager : IDisposable
     {
         var env = MakeEnvironment();
         var pet = new Pet(pal, _rng) { Session = session };
-        var x = Spawn(env);
-        pet.Place(x, env.MinY);
+        pet.Place(Spawn(env), env.MinY);
 
         var window = new PetWindow(pet, _metrics) { Left = pet.X, Top = pet.Y };
         var slot = new Slot { Pet = pet, Window = window };
@@ -680,7 +679,7 @@ public sealed class PetManager : IDisposable
         var points = HoopScoring.Points(distance);
         // Under 300 px a score flashes its points but sets no best, mentions no points and makes
         // nobody giggle.
-        var hit = distance >= 300;
+        var hit = distance >= HoopScoring.CheerDistance;
         var beatBest = hit && points > _settings.Current.HoopBest;
         _hoop.Flash(hit ? $"+{points}{(beatBest ? "  NEW BEST!" : "")}" : "+" + points);
         Say(slot, HoopScoring.Praise(distance) + (hit ? $" {points} points" : ""), BubbleKind.Success, 4.0, null);
@@ -1871,7 +1870,7 @@ public sealed class PetManager : IDisposable
         // 240 gives √900000 ≈ 949 px/s. A climb over 600 pushes this past 1500, and that case is
         // placed instead.
         var speed = Math.Sqrt(2 * 2500 * 0.75 * Math.Max(climb, 1));
-        const double G = 1875;
+        const double G = PetPhysics.Gravity;
         // Held, already in the air, too small a rise (climb 80 or less) or too big a one (speed over
         // 1500, that is climb over 600): he is placed on the note, with no hop.
         if (pet.Dragging || pet.Airborne || climb <= 80 || speed > 1500)
@@ -1938,7 +1937,7 @@ public sealed class PetManager : IDisposable
                 // He jumps up onto it rather than appearing there.
                 if (!pet.Airborne)
                 {
-                    const double G = 1875;
+                    const double G = PetPhysics.Gravity;
                     // Launch speed for a rise of the speaker's height plus 26 px under G = 1875.
                     // For example, a 40 px speaker gives √(3750 × 66) ≈ 497 px/s.
                     var rise = Math.Sqrt(2 * G * (speaker.Height + 26));

@@ -253,12 +253,11 @@ internal sealed class RecordingSign : Window
 
     private static Button Key(Brush colour)
     {
-        var button = new Button { Width = 34, Height = 34, Margin = new Thickness(8, 0, 0, 0),
+        return new Button { Width = 34, Height = 34, Margin = new Thickness(8, 0, 0, 0),
             Padding = new Thickness(0), Cursor = Cursors.Hand, Focusable = false,
             VerticalAlignment = VerticalAlignment.Center,
             Style = (Style)Application.Current.FindResource("PixelButton"),
             Background = colour };
-        return button;
     }
 
     // A spoken name for a symbol, and a tip, so the keys are announced as a
