@@ -73,11 +73,11 @@ public sealed class NoteStore(string root, Func<DateTime>? clock = null)
                 {
                     var line = rawLine.Trim();
                     var done = DoneMarker.IsMatch(line);
-                    var body0 = ChecklistMarker.Replace(line, "");
-                    if (body0.Length == 0) continue; // a bare "task" is the category named, not an item
+                    var item = ChecklistMarker.Replace(line, "");
+                    if (item.Length == 0) continue; // a bare "task" is the category named, not an item
                     body.Append(done
-                        ? $"- [x] {dated}  {body0} (done {dated}){Environment.NewLine}"
-                        : $"- [ ] {dated}  {body0}{Environment.NewLine}");
+                        ? $"- [x] {dated}  {item} (done {dated}){Environment.NewLine}"
+                        : $"- [ ] {dated}  {item}{Environment.NewLine}");
                     saved++;
                 }
                 break;
@@ -203,7 +203,7 @@ public sealed class NoteStore(string root, Func<DateTime>? clock = null)
         DateOnly? Day(string s) => DateOnly.TryParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : null;
         var m = TaskLine.Match(line ?? "");
         return m.Success && Day(m.Groups[2].Value) is { } date ? new TaskItem(lineIndex, m.Groups[1].Value == "x", date, m.Groups[3].Value,
-            m.Groups[5].Success ? Day(m.Groups[5].Value) : (DateOnly?)null, m.Groups[4].Success ? Day(m.Groups[4].Value) : (DateOnly?)null) : null;
+            m.Groups[5].Success ? Day(m.Groups[5].Value) : null, m.Groups[4].Success ? Day(m.Groups[4].Value) : null) : null;
     }
 
     /// <summary>The open checklist and today's done ones.</summary>

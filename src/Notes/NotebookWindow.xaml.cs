@@ -274,10 +274,9 @@ public partial class NotebookWindow : PixelWindow
         // the phrase's bottom edge is inside the layer.
         if (_cardPhrase.Length > 0 && Editor.WordsBox(index, _cardPhrase) is { } words && words.Bottom < height)
         {
-            var line = new Line { X1 = words.Left, X2 = words.Right, Y1 = words.Bottom, Y2 = words.Bottom,
+            _underline = new Line { X1 = words.Left, X2 = words.Right, Y1 = words.Bottom, Y2 = words.Bottom,
                 StrokeThickness = 3, Stroke = new SolidColorBrush(Color.FromRgb(0xE0, 0xA9, 0x3A)),
                 StrokeDashArray = [1, 1], IsHitTestVisible = false };
-            _underline = line;
             // The underline is inserted first, so it is drawn under the bells and the card.
             ReminderLayer.Children.Insert(0, _underline);
         }
@@ -322,8 +321,7 @@ public partial class NotebookWindow : PixelWindow
                     ToolTip = "Change or remove this reminder", Tag = text,
                 };
                 AutomationProperties.SetName(button, "Reminder for this line");
-                var written = text;
-                button.Click += (_, _) => ShowSetReminder(written);
+                button.Click += (_, _) => ShowSetReminder(text);
                 button.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
                 var mark = button.DesiredSize;
                 // Just after the line's text, but never past the right edge.
@@ -721,11 +719,9 @@ public partial class NotebookWindow : PixelWindow
         // listed.
         foreach (var (date, file) in Store.DailyNotes().Where(d => d.Date != today).Take(30))
         {
-            var what = file;
-            var who = date;
-            AddJournalRow(what, who.ToString("ddd d MMM", CultureInfo.CurrentCulture).ToUpperInvariant(),
-                who.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-                _preview is null && _page == NotebookPage.Day && _dayFile == what, () => OpenDayFile(what), () => DeleteDayFile(what, who));
+            AddJournalRow(file, date.ToString("ddd d MMM", CultureInfo.CurrentCulture).ToUpperInvariant(),
+                date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                _preview is null && _page == NotebookPage.Day && _dayFile == file, () => OpenDayFile(file), () => DeleteDayFile(file, date));
         }
     }
 
@@ -1030,8 +1026,8 @@ public partial class NotebookWindow : PixelWindow
         {
             // A sticky being typed in is never rebuilt under the hand.
             if (StickyHasFocus()) return;
-            var changedSideNotes = CurrentFile();
-            var stamp = File.Exists(changedSideNotes) ? File.GetLastWriteTimeUtc(changedSideNotes) : DateTime.MinValue;
+            var sideNotesFile = CurrentFile();
+            var stamp = File.Exists(sideNotesFile) ? File.GetLastWriteTimeUtc(sideNotesFile) : DateTime.MinValue;
             if (stamp != _stamp)
             {
                 _stamp = stamp;
@@ -1040,15 +1036,15 @@ public partial class NotebookWindow : PixelWindow
             return;
         }
         if (Hidden || Editor.IsKeyboardFocusWithin || Editor.Markdown != _savedText) return;   // never trample a note being written
-        var changed = CurrentFile();
-        var changedStamp = File.Exists(changed) ? File.GetLastWriteTimeUtc(changed) : DateTime.MinValue;
+        var file = CurrentFile();
+        var fileStamp = File.Exists(file) ? File.GetLastWriteTimeUtc(file) : DateTime.MinValue;
         // When the open page now resolves to a different file than the one loaded, it is loaded
         // fresh without keeping the scroll.
-        if (changed != _file)
+        if (file != _file)
         {
             if (!StickyHasFocus()) { Load(); BuildPageList(); }
         }
-        else if (changedStamp != _stamp) { Load(Editor.VerticalOffset); BuildPageList(); }
+        else if (fileStamp != _stamp) { Load(Editor.VerticalOffset); BuildPageList(); }
     }
 
     internal void Flush()
@@ -1438,7 +1434,7 @@ public partial class NotebookWindow : PixelWindow
         if (_page is NotebookPage.Today or NotebookPage.Day) { HoverDayLine(at); return; }
         if (_page != NotebookPage.Tasks) return;
         // Only a line that parses as a task with some text gets the task buttons.
-        if (Editor.HoveredTask(at) is not { } hit || NoteStore.ParseTask(hit.Item4, hit.Item1) is not { } task
+        if (Editor.HoveredTask(at) is not { } hit || NoteStore.ParseTask(hit.Text, hit.LineIndex) is not { } task
             || task.Text.Trim().Length == 0)
         { HideHover(); return; }
         var (_, top, height, _) = hit;
