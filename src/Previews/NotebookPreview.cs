@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Wind = System.Windows.Media;
+using Media = System.Windows.Media;
 using DeskPals.App.Notes;
 
 namespace DeskPals.App.Previews;
@@ -97,7 +97,7 @@ internal static class NotebookPreview
     /// A pixel picture at the given size, scaled nearest-neighbour so its
     /// pixels stay sharp.
     /// </summary>
-    private static Image Icon(Wind.Imaging.BitmapSource source, double w, double h)
+    private static Image Icon(Media.Imaging.BitmapSource source, double w, double h)
     {
         var image = new Image
         {
@@ -106,7 +106,7 @@ internal static class NotebookPreview
             Height = h,
             SnapsToDevicePixels = true
         };
-        Wind.RenderOptions.SetBitmapScalingMode(image, Wind.BitmapScalingMode.NearestNeighbor);
+        Media.RenderOptions.SetBitmapScalingMode(image, Media.BitmapScalingMode.NearestNeighbor);
         return image;
     }
 
@@ -204,11 +204,11 @@ internal static class NotebookPreview
                 MinHeight = 160,
                 Margin = new Thickness(0, 0, 22, 24),
                 Padding = new Thickness(14, 12, 14, 14),
-                Background = new Wind.SolidColorBrush((Wind.Color)Wind.ColorConverter.ConvertFromString(color)),
-                BorderBrush = Res<Wind.Brush>("InkBrush"),
+                Background = new Media.SolidColorBrush((Media.Color)Media.ColorConverter.ConvertFromString(color)),
+                BorderBrush = Res<Media.Brush>("InkBrush"),
                 BorderThickness = new Thickness(3, 3, 3, 5),
                 RenderTransformOrigin = new Point(0.5, 0.5),
-                RenderTransform = new Wind.RotateTransform(angle),
+                RenderTransform = new Media.RotateTransform(angle),
                 Child = inner,
                 Cursor = Cursors.Hand
             };
@@ -227,7 +227,7 @@ internal static class NotebookPreview
         {
             // A transparent background, unlike none, makes the row's empty space respond to the
             // mouse.
-            var row = new DockPanel { Margin = new Thickness(0, 0, 0, 8), Background = Wind.Brushes.Transparent };
+            var row = new DockPanel { Margin = new Thickness(0, 0, 0, 8), Background = Media.Brushes.Transparent };
             // The fixed width lines the dots up in one column across all rows.
             row.Children.Add(new TextBlock { Text = name, Style = Res<Style>("Body"), FontWeight = FontWeights.Bold, Width = 220 });
             // The dots are one fixed string, the same for every entry, and are not derived from
@@ -238,9 +238,9 @@ internal static class NotebookPreview
                 Child = row,
                 Padding = new Thickness(12, 8, 12, 8),
                 Margin = new Thickness(0, 0, 0, 8),
-                BorderBrush = Res<Wind.Brush>("InkBrush"),
+                BorderBrush = Res<Media.Brush>("InkBrush"),
                 BorderThickness = new Thickness(2),
-                Background = Res<Wind.Brush>("PanelBrush"),
+                Background = Res<Media.Brush>("PanelBrush"),
                 Cursor = Cursors.Hand
             }, "passwords"));
         }
