@@ -944,7 +944,7 @@ internal static class Demos
         /// Inside this class the name Box means this property, so the helper has to be reached as
         /// Demos.Box.
         /// </summary>
-        public Border Box { get; } = Demos.Box(20, 20, "#FFFFFF");
+        public Border Box { get; } = Demos.Box(20, 20, White);
         public void Set(bool on)
         {
             Box.Background = B(on ? Mint : White);

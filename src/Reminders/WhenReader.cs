@@ -31,7 +31,7 @@ public static class WhenReader
     /// busy is given up on instead of holding the caller.
     /// </summary>
     private static Regex R(string pattern) => new(
-        pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
+        pattern, Options, TimeSpan.FromMilliseconds(100));
 
     /// <summary>
     /// The line without its list prefix and its trailing carried and done date stamps.
@@ -58,8 +58,8 @@ public static class WhenReader
     {
         var edits = new List<Edit>();
         var text = Fix(original, edits);
-        var names = Asks.IsMatch(text);
-        if (!names && Gone.IsMatch(text)) return null;
+        var asks = Asks.IsMatch(text);
+        if (!asks && Gone.IsMatch(text)) return null;
 
         var today = DateOnly.FromDateTime(now);
         var used = new List<Match>();
@@ -282,20 +282,20 @@ public static class WhenReader
             {
                 // "tonight", or an afternoon, evening or night in the
                 // sentence, makes the hour PM.
-                var clockAbsorbed = suggested is not null;
-                if (!clockAbsorbed)
+                var pm = suggested is not null;
+                if (!pm)
                 {
                     // Only the first part-of-day word in the sentence decides. It is looked at
                     // without being taken, so it is still free for the part-of-day step below.
                     var night = PartOfDay.Match(text);
-                    clockAbsorbed = night is { Success: true } && night.Groups[1].Value.ToLowerInvariant()
+                    pm = night is { Success: true } && night.Groups[1].Value.ToLowerInvariant()
                         is "afternoon" or "evening" or "night";
                 }
 
                 // Up to six is always the afternoon. Seven to eleven turn PM only with tonight or
                 // an afternoon, evening or night. Twelve stays noon, and 13 to 23 are kept as
                 // said. "at 5" is 17:00, "at 8" is 8:00, and "at 8 tonight" is 20:00.
-                if (stated <= 12 && (stated <= 6 || (clockAbsorbed && stated < 12))) stated += 12;
+                if (stated <= 12 && (stated <= 6 || (pm && stated < 12))) stated += 12;
                 time = new TimeOnly(stated, 0);
                 before = IsBefore(bare.Groups[1].Value);
             }
@@ -304,21 +304,21 @@ public static class WhenReader
 
         // A part of the day only suggests a time, and only when no clock
         // time was said; "this morning" also makes the date today.
-        if (Take(PartOfDay) is Match named2 && time is null)
+        if (Take(PartOfDay) is Match partOfDay && time is null)
         {
-            suggested ??= named2.Groups[1].Value.ToLowerInvariant() switch
+            suggested ??= partOfDay.Groups[1].Value.ToLowerInvariant() switch
             {
                 "morning" => new TimeOnly(9, 0),
                 "afternoon" => new TimeOnly(14, 0),
                 "evening" => new TimeOnly(18, 0),
                 _ => new TimeOnly(20, 0),
             };
-            if (date is null && named2.Value.StartsWith("this", StringComparison.OrdinalIgnoreCase))
+            if (date is null && partOfDay.Value.StartsWith("this", StringComparison.OrdinalIgnoreCase))
                 date = today;
         }
 
         // With an ask but no time at all, a detection still comes back, with no date.
-        if (date is null && time is null && !names && !repeats) return null;
+        if (date is null && time is null && !asks && !repeats) return null;
         // A time alone is today while it is still ahead, and tomorrow otherwise. A repeat with
         // neither date nor time starts tomorrow.
         if (date is null && (time is not null || repeats))
@@ -577,8 +577,8 @@ public static class WhenReader
         for (var i = 1; i <= a.Length; i++)
             for (var j = 1; j <= b.Length; j++)
             {
-                var same = a[i - 1] == b[j - 1] ? 0 : 1;
-                grid[i, j] = Math.Min(Math.Min(grid[i - 1, j] + 1, grid[i, j - 1] + 1), grid[i - 1, j - 1] + same);
+                var cost = a[i - 1] == b[j - 1] ? 0 : 1;
+                grid[i, j] = Math.Min(Math.Min(grid[i - 1, j] + 1, grid[i, j - 1] + 1), grid[i - 1, j - 1] + cost);
                 if (i > 1 && j > 1 && a[i - 1] == b[j - 2] && a[i - 2] == b[j - 1])
                     grid[i, j] = Math.Min(grid[i, j], grid[i - 2, j - 2] + 1);
             }
