@@ -73,7 +73,7 @@ public static class SpriteFactory
     {
         var idle = Normalize(pal.Rows);
         // Idle, walking, Dj1 and Camera keep any 'd' eyes; only the eye poses convert them.
-        var non = Eyed(idle);
+        var eyed = Eyed(idle);
         // Drops row 14, the upper feet row, and pushes everything down one with a blank top row.
         // Relies on idle having 16 rows.
         var sit = new[] { Blank() }.Concat(idle.Take(14)).Append(idle[15]).ToArray();
@@ -84,17 +84,17 @@ public static class SpriteFactory
             [Pose.Walk2] = Waddle(idle, 1, -1),
             [Pose.Sit] = sit,
             [Pose.Sleep] = Eyes(Eyed(sit), EyeStyle.Closed),
-            [Pose.Laugh] = Eyes(non, EyeStyle.Happy),
+            [Pose.Laugh] = Eyes(eyed, EyeStyle.Happy),
             [Pose.Dead] = LieDown(idle),
-            [Pose.Dizzy1] = Eyes(non, EyeStyle.Cross),
-            [Pose.Dizzy2] = Eyes(non, EyeStyle.Plus),
-            [Pose.Cool] = Shades(non),
-            [Pose.Shy] = Eyes(non, EyeStyle.Closed),
+            [Pose.Dizzy1] = Eyes(eyed, EyeStyle.Cross),
+            [Pose.Dizzy2] = Eyes(eyed, EyeStyle.Plus),
+            [Pose.Cool] = Shades(eyed),
+            [Pose.Shy] = Eyes(eyed, EyeStyle.Closed),
             [Pose.Dj1] = Headphones(pal.Name, idle),
-            [Pose.Dj2] = Headphones(pal.Name, Eyes(non, EyeStyle.Closed)),
-            [Pose.DjCool] = Headphones(pal.Name, Shades(non)),
-            [Pose.Plead] = Plead(non),
-            [Pose.Sad] = Sad(non),
+            [Pose.Dj2] = Headphones(pal.Name, Eyes(eyed, EyeStyle.Closed)),
+            [Pose.DjCool] = Headphones(pal.Name, Shades(eyed)),
+            [Pose.Plead] = Plead(eyed),
+            [Pose.Sad] = Sad(eyed),
             [Pose.Camera] = Camera(pal.Name, idle),
         };
     }
@@ -291,24 +291,24 @@ public static class SpriteFactory
         // row at a time. Never a row next to an eye, never the first or last row.
         // The first pass only removes rows that repeat a neighbour and never two
         // side by side; the second pass takes any remaining row.
-        var wide = new HashSet<int>();
+        var dropped = new HashSet<int>();
         // Collects the occupied columns of the turned grid, i.e. the pal's old height. A span of
         // 14 gives round(11.2) = 11 target rows; a span of 10 gives 8.
         var runs = g.SelectMany((r, x) => r.Select((c, y) => (c, y))).Where(t => t.c != '.').Select(t => t.y).ToList();
         var wantH = Math.Min(11, (int)Math.Round((runs.Max() - runs.Min() + 1) * 0.8));
         // Only rows strictly between first and last are tried, so x - 1 and x + 1 are always in
         // range. If the target can't be reached after both passes, the body stays longer.
-        for (var pass = 0; pass < 2 && last - first + 1 - wide.Count > wantH; pass++)
-            for (var x = last - 1; x > first && last - first + 1 - wide.Count > wantH; x--)
+        for (var pass = 0; pass < 2 && last - first + 1 - dropped.Count > wantH; pass++)
+            for (var x = last - 1; x > first && last - first + 1 - dropped.Count > wantH; x--)
             {
-                if (wide.Contains(x)) continue;
+                if (dropped.Contains(x)) continue;
                 // Scanning downward, only x + 1 can already be dropped; skipping here keeps the
                 // first pass from cutting two neighbouring rows.
-                if (pass == 0 && wide.Contains(x + 1)) continue;
+                if (pass == 0 && dropped.Contains(x + 1)) continue;
                 if (eyes.Any(e => Math.Abs(e.Row - x) <= 1)) continue;
                 var same = g[x].SequenceEqual(g[x - 1]) || g[x].SequenceEqual(g[x + 1]);
                 if (pass == 0 && !same) continue;
-                wide.Add(x);
+                dropped.Add(x);
             }
 
         // Compact: only the rows we're keeping, re-indexed contiguously, so the
@@ -317,16 +317,16 @@ public static class SpriteFactory
         var remap = new int[Size];
         // remap is filled before the skip check, so a dropped row maps to the next kept row. Eye
         // rows and their neighbours are never dropped, so their remap is exact.
-        for (var x = first; x <= last; x++) { remap[x] = kept.Count; if (!wide.Contains(x)) kept.Add(g[x]); }
+        for (var x = first; x <= last; x++) { remap[x] = kept.Count; if (!dropped.Contains(x)) kept.Add(g[x]); }
 
         // Redraw the eyes on the compacted grid: 'e' on the four diagonal corners
         // around each eye.
-        foreach (var (x, row) in eyes)
+        foreach (var (row, col) in eyes)
         {
-            var r = remap[x];
+            var r = remap[row];
             foreach (var (dr, dc) in new[] { (-1, -1), (-1, 1), (1, -1), (1, 1) })
             {
-                var ny = r + dr; var nx = row + dc;
+                var ny = r + dr; var nx = col + dc;
                 // Background corners are painted too; only the outline blocks an eye pixel. The
                 // centre pixel keeps its turned 'e'.
                 if (ny < 0 || ny >= kept.Count || nx < 0 || nx >= Size || kept[ny][nx] == 'o') continue;

@@ -376,8 +376,8 @@ internal sealed class FeatureCard : Border
 
         // The outline shows only for an anchor over 4px each way and under 40% of the room. The
         // pointer and centre fallbacks, which are zero-size, never get one.
-        var inline = box.Width > 4 && box.Height > 4 && box.Width * box.Height < room.Width * room.Height * 0.4;
-        outline.Visibility = inline ? Visibility.Visible : Visibility.Collapsed;
+        var outlined = box.Width > 4 && box.Height > 4 && box.Width * box.Height < room.Width * room.Height * 0.4;
+        outline.Visibility = outlined ? Visibility.Visible : Visibility.Collapsed;
         // The outline sits 5px outside the anchor on every side.
         outline.Width = box.Width + 10;
         outline.Height = box.Height + 10;

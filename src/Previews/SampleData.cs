@@ -84,9 +84,9 @@ internal static class SampleData
         using (DrawingContext dc = v.RenderOpen())
         {
             // Coordinates and sizes are in app-pixels and are multiplied out by P.
-            void Fill(string colour, int x, int y, int w, int p)
+            void Fill(string colour, int x, int y, int w, int h)
                 => dc.DrawRectangle(new SolidColorBrush((Color)ColorConverter.ConvertFromString(colour)), null,
-                    new Rect(x * P, y * P, w * P, p * P));
+                    new Rect(x * P, y * P, w * P, h * P));
             void Pal(string name, int x, int y, Pose pose)
             {
                 // Scaled up by a whole factor, to 192 px.
@@ -195,7 +195,7 @@ internal static class SampleData
     {
         // There is one category per scene, in SceneNames order, and repeats put two memories under
         // one category.
-        string[] paste = ["Friends", "Love", "Fun", "Fun", "Lost memories", "Friends"];
+        string[] categories = ["Friends", "Love", "Fun", "Fun", "Lost memories", "Friends"];
         List<(Memory, BitmapSource)> memories = [];
         // Dates step back 33 days each, so the sixth memory is 165 days before the first. Scenes 1
         // and 4 get tape 1, and the rest get tape 2.
@@ -205,7 +205,7 @@ internal static class SampleData
                 Id = "sample" + i,
                 File = "sample" + i + ".jpg",
                 Heading = SceneNames[i],
-                Category = paste[i],
+                Category = categories[i],
                 Date = new DateTime(2026, 9, 21).AddDays(-i * 33),
                 Tape = (i % 3 == 1) ? 1 : 2,
             }, Scene(i)));

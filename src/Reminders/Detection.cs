@@ -10,4 +10,4 @@ public sealed record Detection(
     TimeOnly? Suggested = null,    // Date with no Time: a likely time for that day
     bool Before = false,           // "Before I leave": the limit to be ready by, not the moment to be told
     bool Repeats = false,          // "every day": noted, and read as a single reminder (until repeats are built)
-    (string Title, string PrintForm)? Fixed = null);
+    (string From, string To)? Fixed = null);

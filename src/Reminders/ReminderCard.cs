@@ -334,7 +334,7 @@ internal sealed class ReminderCard : Border {
         var clocks = new SortedSet<TimeOnly> { new(9, 0), new(12, 0), new(15, 0), new(18, 0), _usual };
         // A chosen time off the standard list, such as 7:30, gets its own chip so it still shows
         // as chosen.
-        if (_time is { } chip) clocks.Add(chip);
+        if (_time is { } chosenTime) clocks.Add(chosenTime);
         _timeChips!.Children.Clear();
         foreach (var time in clocks) {
             // Only today hides past times. A chosen time that has passed today is hidden too, and
