@@ -187,7 +187,7 @@ public class PixelWindow : Window
         var monitor = MonitorFromWindow(hwnd, 2); // MONITOR_DEFAULTTONEAREST
         // GetMonitorInfo reads Size to know which structure it was given, so it is set before the
         // call.
-        var info = new MONITORINFO { Size = (int)Marshal.SizeOf<MONITORINFO>() };
+        var info = new MONITORINFO { Size = Marshal.SizeOf<MONITORINFO>() };
         if (monitor == IntPtr.Zero || !GetMonitorInfo(monitor, ref info)) return IntPtr.Zero;
         var mmi = Marshal.PtrToStructure<MINMAXINFO>(lParam);
         // MaxPosition is measured from the monitor's own top-left corner, not the virtual screen.

@@ -118,8 +118,8 @@ public partial class ReminderWindow : PixelWindow
     }
 
     /// <summary>The wheels' reading in seconds, or null when they give none.</summary>
-    private int? WheelSeconds => JobLogic.TimerSeconds((int)HoursWheel.Value, (int)MinutesWheel.Value,
-        (int)SecondsWheel.Value);
+    private int? WheelSeconds => JobLogic.TimerSeconds(HoursWheel.Value, MinutesWheel.Value,
+        SecondsWheel.Value);
 
     private void SetFromWheels()
     {

@@ -143,9 +143,9 @@ internal sealed class SlideshowSetup : PixelWindow
         // A sliding window of the memories, with ◀ ▶ arrows at the ends. One
         // memory is dropped from each end on every click, so the row moves
         // steadily instead of jumping a whole page at a time.
-        ArrowButton(_prevFolders, "M15,5 L8,12 L15,19", "Earlier folders", () => { _first = Math.Max(0, _first - 1); BuildFolders(); });
+        ArrowButton(_prevFolders, LineArt.Left, "Earlier folders", () => { _first = Math.Max(0, _first - 1); BuildFolders(); });
         // Uses the same upper bound as the clamp in BuildFolders.
-        ArrowButton(_nextFolders, "M9,5 L16,12 L9,19", "More folders", () => { _first = Math.Min(Math.Max(0, store.Folders.Count - Visible), _first + 1); BuildFolders(); });
+        ArrowButton(_nextFolders, LineArt.Right, "More folders", () => { _first = Math.Min(Math.Max(0, store.Folders.Count - Visible), _first + 1); BuildFolders(); });
         var folderRow = new DockPanel();
         DockPanel.SetDock(_prevFolders, Dock.Left);
         DockPanel.SetDock(_nextFolders, Dock.Right);
@@ -242,7 +242,7 @@ internal sealed class SlideshowSetup : PixelWindow
         var musicText = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0, 0, 0) };
         musicText.Children.Add(new TextBlock { Text = "PLAY DOT'S LIST", FontFamily = MemoriesWindow.Hand, FontWeight = FontWeights.Bold, FontSize = 18, Foreground = Hex(Ink) });
         musicText.Children.Add(TrackDropDown());
-        var headphones = LineArt.Icon("M9,18 V5 L19,3 V16 M9,18 A3,3 0 1 1 6,15 A3,3 0 0 1 9,18 M19,16 A3,3 0 1 1 16,13 A3,3 0 0 1 19,16", Hex("#9B7BFF"), 26, 2);
+        var headphones = LineArt.Icon(LineArt.Note, Hex("#9B7BFF"), 26, 2);
         headphones.Margin = new Thickness(0, 0, 10, 0);
         var musicBox = new DockPanel();
         _musicSwitch.Margin = new Thickness(14, 0, 0, 0);
@@ -440,7 +440,7 @@ internal sealed class SlideshowSetup : PixelWindow
             icon.VerticalAlignment = VerticalAlignment.Center;
             // little tick corner when picked
             var tick = new Border { Width = 22, Height = 22, BorderBrush = Hex(empty ? "#C9C2E4" : Ink), BorderThickness = new Thickness(2), Background = Brushes.White, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };
-            if (picked) tick.Child = LineArt.Icon("M5,12 L10,17 L19,7", Hex(Ink), 16, 3);
+            if (picked) tick.Child = LineArt.Icon(LineArt.Check, Hex(Ink), 16, 3);
             var grid = new Grid();
             grid.Children.Add(iconBadge);
             grid.Children.Add(tick);
