@@ -173,18 +173,18 @@ internal static class CoverArt
                 fontSize, Brushes.White, 1.0).BuildGeometry(new Point(0, 0));
             Rect bounds = geometry.Bounds;
 
-            var shadow = new Path { Data = geometry, Fill = new SolidColorBrush(Orange), Stroke = new SolidColorBrush(Orange), StrokeThickness = Math.Max(3, fontSize * 0.07), StrokeLineJoin = PenLineJoin.Round };
-            var outline = new Path { Data = geometry, Fill = new SolidColorBrush(Ink), Stroke = new SolidColorBrush(Ink), StrokeThickness = Math.Max(3, fontSize * 0.07), StrokeLineJoin = PenLineJoin.Round };
+            var rim = new Path { Data = geometry, Fill = new SolidColorBrush(Orange), Stroke = new SolidColorBrush(Orange), StrokeThickness = Math.Max(3, fontSize * 0.07), StrokeLineJoin = PenLineJoin.Round };
+            var shade = new Path { Data = geometry, Fill = new SolidColorBrush(Ink), Stroke = new SolidColorBrush(Ink), StrokeThickness = Math.Max(3, fontSize * 0.07), StrokeLineJoin = PenLineJoin.Round };
             var face = new Path { Data = geometry, Fill = new SolidColorBrush(Gold) };
 
             double thickness = Math.Max(4, fontSize * 0.06);
             // The ink copy goes in first, shifted down and right, as a drop shade. The stroked
             // orange copy then forms a rim around the gold face. At fontSize 60, thickness is
             // max(4, 3.6) = 4, so the shade shifts by (2, 3.48).
-            foreach (var path in new[] { outline, shadow, face })
+            foreach (var path in new[] { shade, rim, face })
             {
-                double offsetX = ReferenceEquals(path, outline) ? thickness * 0.5 : 0;
-                double offsetY = ReferenceEquals(path, outline) ? thickness * 0.87 : 0;
+                double offsetX = ReferenceEquals(path, shade) ? thickness * 0.5 : 0;
+                double offsetY = ReferenceEquals(path, shade) ? thickness * 0.87 : 0;
                 // Subtracting bounds.X removes the glyph's left bearing, so the visible text is
                 // centred rather than its origin.
                 Canvas.SetLeft(path, (w - bounds.Width) / 2 - bounds.X + offsetX);

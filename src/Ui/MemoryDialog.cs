@@ -101,7 +101,7 @@ internal sealed class MemoryDialog : Window
     private readonly List<Border> _tapes = new();
     private readonly Grid _pictureHost;
     private readonly Grid _pictureArea;
-    private Border? _extra;
+    private Border? _deleteButton;
     private readonly Grid _cardHost;
     private List<UIElement> _tapePieces = new();
 
@@ -420,17 +420,17 @@ internal sealed class MemoryDialog : Window
         AutomationProperties.SetName(cross, "Close");
 
         // The card and the column of buttons beside it, centred together.
-        Grid card_row = new()
+        Grid cardRow = new()
         {
             HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(70, 0, 0, 0)
         };
-        card_row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        card_row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        cardRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        cardRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         _cardHost = new Grid { Margin = new Thickness(0, 0, 0, 0) };
         _cardHost.Children.Add(card);
-        card_row.Children.Add(_cardHost);
+        cardRow.Children.Add(_cardHost);
 
         // On a memory already up, a second box under the cross takes it off the page.
         StackPanel side = new() { VerticalAlignment = VerticalAlignment.Top };
@@ -462,9 +462,9 @@ internal sealed class MemoryDialog : Window
             };
             AutomationProperties.SetName(del, "Delete this memory");
             side.Children.Add(del);
-            _extra = del;
+            _deleteButton = del;
         }
-        card_row.Children.Add(side);
+        cardRow.Children.Add(side);
         Grid.SetColumn(side, 1);
 
         _folderButton = new Button
@@ -512,11 +512,11 @@ internal sealed class MemoryDialog : Window
         // The tape value is the number of pieces. Four is the two-piece diagonal plus the other
         // diagonal.
         Int32[] modes = { 1, 2, 4 };
-        String[] shown = { "One piece of tape on top", "Two pieces on opposite corners", "Four pieces, one on every corner" };
+        String[] tips = { "One piece of tape on top", "Two pieces on opposite corners", "Four pieces, one on every corner" };
         for (Int32 i = 0; i < 3; i++)
         {
             Int32 mode = modes[i];
-            String tip = shown[i];
+            String tip = tips[i];
 
             // The same three shapes as on the memory itself: one across the top, two on a diagonal, four
             // in the corners.
@@ -552,16 +552,16 @@ internal sealed class MemoryDialog : Window
                 Piece(HorizontalAlignment.Left, VerticalAlignment.Bottom, 40);
             }
 
-            Border picked = new() { Child = mini, Margin = new Thickness(0, 0, 8, 0), Cursor = Cursors.Hand, ToolTip = tip, Tag = mode, Padding = new Thickness(2), Background = Brushes.Transparent };
-            picked.MouseLeftButtonUp += (_, _) =>
+            Border choice = new() { Child = mini, Margin = new Thickness(0, 0, 8, 0), Cursor = Cursors.Hand, ToolTip = tip, Tag = mode, Padding = new Thickness(2), Background = Brushes.Transparent };
+            choice.MouseLeftButtonUp += (_, _) =>
             {
                 _tape = mode;
                 _dirty = true;
                 PaintChoices();
                 UpdateDone();
             };
-            _tapes.Add(picked);
-            options.Children.Add(picked);
+            _tapes.Add(choice);
+            options.Children.Add(choice);
         }
 
         PaintChoices();
@@ -594,7 +594,7 @@ internal sealed class MemoryDialog : Window
         // Drawn above the rows after it, such as the card and its shadow.
         Panel.SetZIndex(above, 20);
         panel.Children.Add(above);
-        panel.Children.Add(card_row);
+        panel.Children.Add(cardRow);
         panel.Children.Add(zoomRow);
         panel.Children.Add(options);
         panel.Children.Add(_done);
@@ -625,7 +625,7 @@ internal sealed class MemoryDialog : Window
         Boolean IsBackdrop(MouseButtonEventArgs e)
         {
             if (e.OriginalSource is not DependencyObject node) return false;
-            DependencyObject?[] parts = { card, cross, _extra, _folderButton, options, zoomRow, _done, _toolbar };
+            DependencyObject?[] parts = { card, cross, _deleteButton, _folderButton, options, zoomRow, _done, _toolbar };
             foreach (DependencyObject? part in parts)
             {
                 if (part != null && IsInside(node, part)) return false;
@@ -702,8 +702,7 @@ internal sealed class MemoryDialog : Window
             // hence the conversion for a scaled display.
             Point at = owner.PointToScreen(new Point(0, 0));
             PresentationSource? source = PresentationSource.FromVisual(owner);
-            Point? dpi = source?.CompositionTarget?.TransformFromDevice.Transform(at);
-            Point ownTopLeft = dpi ?? at;
+            Point ownTopLeft = source?.CompositionTarget?.TransformFromDevice.Transform(at) ?? at;
             Left = ownTopLeft.X;
             Top = ownTopLeft.Y;
             Width = owner.ActualWidth;
@@ -831,7 +830,7 @@ internal sealed class MemoryDialog : Window
         Corner(0, 0, "tl"); Corner(Frame, 0, "tr"); Corner(0, FrameH, "bl"); Corner(Frame, FrameH, "br");
 
         // The midpoints of the four edges, drawn but given no drag.
-        Corner(240, 0, "e"); Corner(240, FrameH, "e"); Corner(0, 252, "e"); Corner(480, 252, "e");
+        Corner(Frame / 2, 0, "e"); Corner(Frame / 2, FrameH, "e"); Corner(0, FrameH / 2, "e"); Corner(Frame, FrameH / 2, "e");
 
         Border rotate = new()
         {
@@ -849,11 +848,11 @@ internal sealed class MemoryDialog : Window
         _toolbar.HorizontalAlignment = HorizontalAlignment.Center;
         _toolbar.VerticalAlignment = VerticalAlignment.Center;
 
-        Canvas mask_canvas = new() { IsHitTestVisible = false };
+        Canvas maskCanvas = new() { IsHitTestVisible = false };
         Canvas.SetLeft(_mask, 0);
         Canvas.SetTop(_mask, 0);
-        mask_canvas.Children.Add(_mask);
-        _layer.Children.Add(mask_canvas);
+        maskCanvas.Children.Add(_mask);
+        _layer.Children.Add(maskCanvas);
 
         _layer.Children.Add(_grid);
         _layer.Children.Add(_frameLine);
@@ -1139,12 +1138,12 @@ internal sealed class MemoryDialog : Window
 
     private void BuildToolbar()
     {
-        StackPanel pair = new() { Orientation = Orientation.Horizontal };
-        pair.Children.Add(Tool(FlipHIcon, "Flip left to right", () => { _flipH = !_flipH; Apply(); }));
-        pair.Children.Add(Tool(FlipVIcon, "Flip top to bottom", () => { _flipV = !_flipV; Apply(); }));
+        StackPanel tools = new() { Orientation = Orientation.Horizontal };
+        tools.Children.Add(Tool(FlipHIcon, "Flip left to right", () => { _flipH = !_flipH; Apply(); }));
+        tools.Children.Add(Tool(FlipVIcon, "Flip top to bottom", () => { _flipV = !_flipV; Apply(); }));
         // One quarter turn, kept between -180 and 180: 90 becomes -180, and -180 becomes -90.
-        pair.Children.Add(Tool(TurnIcon, "Turn a quarter", () => { _angle = (_angle + 90 + 180) % 360 - 180; Apply(); }));
-        pair.Children.Add(Tool(ResetIcon, "Back to how it was", () =>
+        tools.Children.Add(Tool(TurnIcon, "Turn a quarter", () => { _angle = (_angle + 90 + 180) % 360 - 180; Apply(); }));
+        tools.Children.Add(Tool(ResetIcon, "Back to how it was", () =>
         {
             // Back to the fitted picture, the starting point of an edit, not zoomed in on it.
             _letterbox = false;
@@ -1156,7 +1155,7 @@ internal sealed class MemoryDialog : Window
             // picture as unedited and asks for the original back.
             _pictureEdited = false;
         }));
-        _toolbar.Child = pair;
+        _toolbar.Child = tools;
         _toolbar.Background = Brushes.White;
         _toolbar.BorderBrush = MemoriesWindow.Hex("#3b2a55");
         _toolbar.BorderThickness = new Thickness(2);

@@ -17,7 +17,7 @@ internal sealed class MusicPopup : PixelWindow
     /// window being closed.
     /// </summary>
     private static MusicPopup? _open;
-    private readonly MusicPlayer _p;
+    private readonly MusicPlayer _player;
     private readonly Action _openPage;
     private readonly Image _icon = Pic(null, 4);
     private readonly TextBlock _title = new()
@@ -91,7 +91,7 @@ internal sealed class MusicPopup : PixelWindow
 
     private MusicPopup(MusicPlayer player, Action openPage)
     {
-        _p = player;
+        _player = player;
         _openPage = openPage;
         Title = "Dot - Music";
         Width = 480;
@@ -103,12 +103,12 @@ internal sealed class MusicPopup : PixelWindow
         Content = Build();
         // The player outlives the popup. These handlers must come off in Closed, or the player
         // keeps updating a closed window.
-        _p.Changed += Refresh;
-        _p.Progress += UpdateProgress;
+        _player.Changed += Refresh;
+        _player.Progress += UpdateProgress;
         Closed += (_, _) =>
         {
-            _p.Changed -= Refresh;
-            _p.Progress -= UpdateProgress;
+            _player.Changed -= Refresh;
+            _player.Progress -= UpdateProgress;
             // A late Closed from an older window must not clear a newer popup that has already
             // replaced it.
             if (ReferenceEquals(_open, this)) _open = null;
@@ -186,7 +186,7 @@ internal sealed class MusicPopup : PixelWindow
             BorderBrush = (Brush)FindResource("InkBrush"), BorderThickness = new Thickness(0, 0, 0, 4),
         };
 
-        StackPanel transport = Transport(_p, _shuffle, _play, _repeat, true);
+        StackPanel transport = Transport(_player, _shuffle, _play, _repeat, true);
         transport.HorizontalAlignment = HorizontalAlignment.Center;
         transport.Margin = new Thickness(0, 14, 0, 12);
 
@@ -194,7 +194,7 @@ internal sealed class MusicPopup : PixelWindow
         // the next Progress event.
         _seek.Moved += v =>
         {
-            _p.Seek(v);
+            _player.Seek(v);
             UpdateProgress();
         };
 
@@ -239,34 +239,34 @@ internal sealed class MusicPopup : PixelWindow
 
     private void Refresh()
     {
-        bool playing = _p.IsPlaying;
+        bool playing = _player.IsPlaying;
         // An Index below 0 means no track is selected.
-        bool has = _p.Index >= 0;
-        bool any = _p.Tracks.Count > 0;
+        bool has = _player.Index >= 0;
+        bool any = _player.Tracks.Count > 0;
         _icon.Source = PlayerArt.Dot(playing || has ? Pose.Music : Pose.Idle);
         _play.Source = PlayerArt.PlayButton(playing);
-        _shuffle.Source = PlayerArt.Shuffle(_p.Shuffle, true);
-        _repeat.Source = PlayerArt.Repeat(_p.Repeat, true);
+        _shuffle.Source = PlayerArt.Shuffle(_player.Shuffle, true);
+        _repeat.Source = PlayerArt.Repeat(_player.Repeat, true);
         // A null title falls back to a prompt that depends on whether any tracks exist.
-        _title.Text = (_p.CurrentTitle ?? (any ? "Press play" : "No songs yet")).ToUpperInvariant();
+        _title.Text = (_player.CurrentTitle ?? (any ? "Press play" : "No songs yet")).ToUpperInvariant();
         _sub.Text = playing ? "Dot is on the decks" : has ? "Paused" : any ? "Dot is ready when you are" : "Add songs on the Music page";
 
         // The rows are rebuilt from scratch on every Changed event.
         _rows.Children.Clear();
         // Show the playing run first, then the next tracks, so the current song
         // is always in view.
-        int start = Math.Max(0, _p.Index);
+        int start = Math.Max(0, _player.Index);
         // Capping at the track count avoids duplicate rows, and with zero tracks the loop and its
         // modulo never run.
-        for (int k = 0; k < Math.Min(3, _p.Tracks.Count); k++)
+        for (int k = 0; k < Math.Min(3, _player.Tracks.Count); k++)
         {
             // Wraps past the end of the list. With 5 tracks and Index 3, the rows are 3, 4 and 0.
-            int i = (start + k) % _p.Tracks.Count;
+            int i = (start + k) % _player.Tracks.Count;
             // Clicking the current row pauses or resumes, and any other row starts that track.
-            _rows.Children.Add(SongRow(MusicPlayer.TitleOf(_p.Tracks[i]), i, i == _p.Index, _p.IsPlaying, _p.Length,
-                () => { if (i == _p.Index) _p.Toggle(); else _p.Play(i); }));
+            _rows.Children.Add(SongRow(MusicPlayer.TitleOf(_player.Tracks[i]), i, i == _player.Index, _player.IsPlaying, _player.Length,
+                () => { if (i == _player.Index) _player.Toggle(); else _player.Play(i); }));
         }
-        if (_p.Tracks.Count == 0)
+        if (_player.Tracks.Count == 0)
         {
             _rows.Children.Add(new TextBlock
             {
@@ -370,9 +370,9 @@ internal sealed class MusicPopup : PixelWindow
     private void UpdateProgress()
     {
         // A zero length gives 0 instead of dividing by zero. 45 s into a 180 s track gives 0.25.
-        _seek.SetValue(_p.Length > TimeSpan.Zero ? _p.Position.TotalSeconds / _p.Length.TotalSeconds : 0);
+        _seek.SetValue(_player.Length > TimeSpan.Zero ? _player.Position.TotalSeconds / _player.Length.TotalSeconds : 0);
         // The text stays blank while no track is selected.
-        _time.Text = _p.Index < 0 ? "" : MusicPlayer.Clock(_p.Position) + " / " + MusicPlayer.Clock(_p.Length);
+        _time.Text = _player.Index < 0 ? "" : MusicPlayer.Clock(_player.Position) + " / " + MusicPlayer.Clock(_player.Length);
         _time.Foreground = (Brush)FindResource("InkSoftBrush");
     }
 }

@@ -19,7 +19,7 @@ internal sealed class MusicWindow : PixelWindow
     protected override NavTarget? NavCurrent => NavTarget.Music;
 
     /// <summary>Null in a preview, so nothing on the page can reach the real player.</summary>
-    private readonly MusicPlayer? _p;
+    private readonly MusicPlayer? _player;
     private readonly Image _dot = MusicPopup.Pic(null, 4);
     private readonly TextBlock _title = new()
     {
@@ -49,14 +49,14 @@ internal sealed class MusicWindow : PixelWindow
     {
         IsPreview = preview;
         if (preview) BringAlong("Dot");
-        _p = preview ? null : services.Music;
+        _player = preview ? null : services.Music;
         Width = 1137; Height = 800;
         MinWidth = 850; MinHeight = 560;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Icon = new BitmapImage(new Uri("pack://application:,,,/Assets/DeskPals.ico"));
         UIElement page = Build(look);
         Content = preview ? Preview.Wrap(page, "music", "Dot's music player, with sample songs.") : page;
-        if (_p is { } p)
+        if (_player is { } p)
         {
             // Songs and folders of songs can be dropped anywhere on the page.
             AllowDrop = true;
@@ -87,17 +87,17 @@ internal sealed class MusicWindow : PixelWindow
         dj.Children.Add(_dot);
         dj.Children.Add(MusicPopup.Pic(PlayerArt.Booth(), 4));
 
-        StackPanel transport = MusicPopup.Transport(_p, _shuffle, _play, _repeat, false);
+        StackPanel transport = MusicPopup.Transport(_player, _shuffle, _play, _repeat, false);
         transport.VerticalAlignment = VerticalAlignment.Center;
 
         _seek.Moved += v =>
         {
-            _p?.Seek(v);
+            _player?.Seek(v);
             UpdateProgress();
         };
-        _volume.Moved += v => { if (_p is not null) _p.Volume = v; };
+        _volume.Moved += v => { if (_player is not null) _player.Volume = v; };
         // Kept once the drag ends, not on every step of it.
-        _volume.Released += () => _p?.SaveVolume();
+        _volume.Released += () => _player?.SaveVolume();
         StackPanel level = new() { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         level.Children.Add(new TextBlock
         {
@@ -154,17 +154,17 @@ internal sealed class MusicWindow : PixelWindow
     private void Refresh()
     {
         // A preview plays the sample list, a few songs in, so the page looks lived in.
-        IReadOnlyList<string> titles = _p is null ? SampleData.Songs : _p.Tracks.Select(MusicPlayer.TitleOf).ToList();
-        int index = _p?.Index ?? 2;
-        bool playing = _p?.IsPlaying ?? true;
+        IReadOnlyList<string> titles = _player is null ? SampleData.Songs : _player.Tracks.Select(MusicPlayer.TitleOf).ToList();
+        int index = _player?.Index ?? 2;
+        bool playing = _player?.IsPlaying ?? true;
         bool has = index >= 0 && index < titles.Count;
         _dot.Source = PlayerArt.Dot(playing || has ? Pose.Dj1 : Pose.Idle);
         _play.Source = PlayerArt.PlayButton(playing);
-        _shuffle.Source = PlayerArt.Shuffle(_p?.Shuffle ?? false);
-        _repeat.Source = PlayerArt.Repeat(_p?.Repeat ?? 0);
-        if (!_volume.Dragging) _volume.SetValue(_p?.Volume ?? 0.7);
+        _shuffle.Source = PlayerArt.Shuffle(_player?.Shuffle ?? false);
+        _repeat.Source = PlayerArt.Repeat(_player?.Repeat ?? 0);
+        if (!_volume.Dragging) _volume.SetValue(_player?.Volume ?? 0.7);
         _title.Text = (has ? titles[index] : titles.Count > 0 ? "Press play" : "No songs yet").ToUpperInvariant();
-        _sub.Text = _p?.Error is { Length: > 0 } error ? error
+        _sub.Text = _player?.Error is { Length: > 0 } error ? error
             : playing ? "Dot is on the decks" : has ? "Paused" : titles.Count > 0 ? "Click a song to play it" : "Add songs, or drop them on this page";
 
         // The rows are rebuilt on every change, each with a cross that takes the song off the
@@ -173,12 +173,12 @@ internal sealed class MusicWindow : PixelWindow
         for (int i = 0; i < titles.Count; i++)
         {
             int at = i;
-            Border row = MusicPopup.SongRow(titles[i], i, i == index, playing, _p?.Length ?? TimeSpan.Zero, () =>
+            Border row = MusicPopup.SongRow(titles[i], i, i == index, playing, _player?.Length ?? TimeSpan.Zero, () =>
             {
                 // Clicking the current row pauses or resumes, and any other row starts that song.
-                if (_p is null) return;
-                if (at == _p.Index) _p.Toggle();
-                else _p.Play(at);
+                if (_player is null) return;
+                if (at == _player.Index) _player.Toggle();
+                else _player.Play(at);
             });
             TextBlock remove = new()
             {
@@ -186,7 +186,7 @@ internal sealed class MusicWindow : PixelWindow
                 Cursor = Cursors.Hand, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 4, 6),
                 ToolTip = "Take this song off the list (the file stays on your PC)",
             };
-            remove.MouseLeftButtonUp += (_, _) => _p?.Remove(at);
+            remove.MouseLeftButtonUp += (_, _) => _player?.Remove(at);
             AutomationProperties.SetName(remove, "Remove " + titles[i]);
             DockPanel line = new();
             DockPanel.SetDock(remove, Dock.Right);
@@ -201,22 +201,22 @@ internal sealed class MusicWindow : PixelWindow
 
     private void UpdateProgress()
     {
-        if (_p is null)
+        if (_player is null)
         {
             _seek.SetValue(0.4);
             _time.Text = "1:24 / 3:30";
             return;
         }
         // A drag in progress owns the bar until it is let go.
-        if (!_seek.Dragging) _seek.SetValue(_p.Length > TimeSpan.Zero ? _p.Position.TotalSeconds / _p.Length.TotalSeconds : 0);
-        _time.Text = _p.Index < 0 ? "" : MusicPlayer.Clock(_p.Position) + " / " + MusicPlayer.Clock(_p.Length);
+        if (!_seek.Dragging) _seek.SetValue(_player.Length > TimeSpan.Zero ? _player.Position.TotalSeconds / _player.Length.TotalSeconds : 0);
+        _time.Text = _player.Index < 0 ? "" : MusicPlayer.Clock(_player.Position) + " / " + MusicPlayer.Clock(_player.Length);
     }
 
     /// <summary>Adds the songs among the paths, and those in folders, and says how it went.</summary>
     private void Add(IReadOnlyCollection<string> paths)
     {
-        if (_p is null) return;
-        int added = _p.Add(paths.Where(path => !Directory.Exists(path))) + paths.Where(Directory.Exists).Sum(_p.AddFolder);
+        if (_player is null) return;
+        int added = _player.Add(paths.Where(path => !Directory.Exists(path))) + paths.Where(Directory.Exists).Sum(_player.AddFolder);
         _note.Text = added > 0
             ? $"Added {added} {(added == 1 ? "song" : "songs")}. Nothing is copied: Dot remembers where each one is."
             : "Nothing new to add. Dot plays " + string.Join(" ", MusicPlayer.Extensions) + " files that are not on the list yet.";

@@ -69,12 +69,12 @@ internal sealed class NameDialog : PixelWindow
         Loaded += (_, _) => _box.Focus();
     }
 
-    private void Keep(object a, RoutedEventArgs b)
+    private void Keep(object sender, RoutedEventArgs e)
     {
         DialogResult = true;
     }
 
-    private void Nudge(object a, RoutedEventArgs b)
+    private void Nudge(object sender, RoutedEventArgs e)
     {
         _box.Focus();
     }

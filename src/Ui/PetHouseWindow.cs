@@ -647,14 +647,13 @@ public partial class PetHouseWindow : PixelWindow
         inner.BorderThickness = new Thickness(3);
         // The outer border's 5 px bottom edge gives the card its thicker ink base under the 3 px
         // frame.
-        var notch = new Border
+        return new Border
         {
             Child = inner,
             BorderBrush = (WpfMedia.Brush)FindResource("InkBrush"),
             BorderThickness = new Thickness(0, 0, 0, 5),
             Background = (WpfMedia.Brush)FindResource("InkBrush")
         };
-        return notch;
     }
 
     /// <summary>Shows a pal that is not on the desk on the right.</summary>

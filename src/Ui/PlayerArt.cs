@@ -165,7 +165,7 @@ internal static class PlayerArt
         for (int y = 0; y < gh; y++)
             for (int x = 0; x < gw; x++)
                 if (glyph[y][x] == 'k') g[oy + y][ox + x] = 'k';
-        return g.Select(r2 => new string(r2)).ToArray();
+        return g.Select(row => new string(row)).ToArray();
     }
 
     private static readonly Dictionary<string, BitmapSource> Cache = new();

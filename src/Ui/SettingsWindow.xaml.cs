@@ -471,9 +471,9 @@ public partial class SettingsWindow : PixelWindow
         if (locked)
         {
             // Locked in the free edition: greyed out, with a lock at the corner.
-            if (preview.Source is BitmapSource mutedSource)
+            if (preview.Source is BitmapSource sprite)
             {
-                preview.Source = PixelIcons.Muted(mutedSource);
+                preview.Source = PixelIcons.Muted(sprite);
             }
             // The bob was started on the TranslateTransform being replaced here, so swapping in
             // Identity drops the animation along with it.

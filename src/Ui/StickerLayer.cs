@@ -219,11 +219,11 @@ internal sealed class StickerLayer : Canvas
         if (!_dragging || !h.El.IsMouseCaptured) return;
         var p = e.GetPosition(this);
         // keep most of the sticker inside the layer, and never above its top
-        double nl = Math.Clamp(_startLeft + p.X - _from.X, -h.S.Size * .3, Math.Max(0, ActualWidth - h.S.Size * .7));
-        double nt = Math.Max(0, _startTop + p.Y - _from.Y);
+        double left = Math.Clamp(_startLeft + p.X - _from.X, -h.S.Size * .3, Math.Max(0, ActualWidth - h.S.Size * .7));
+        double top = Math.Max(0, _startTop + p.Y - _from.Y);
         // During a drag only the element moves. The stored position is updated once, in Commit.
-        SetLeft(h.El, nl);
-        SetTop(h.El, nt);
+        SetLeft(h.El, left);
+        SetTop(h.El, top);
         PlaceToolbar();
     }
 
@@ -372,11 +372,11 @@ internal sealed class StickerLayer : Canvas
             var p = e.GetPosition(this);
             // how far out from the sticker's centre the corner has been dragged, times the diagonal
             // factor, is the side of the square
-            double cx2 = GetLeft(h.El) + h.S.Size / 2, cy2 = GetTop(h.El) + h.S.Size / 2;
+            double cx = GetLeft(h.El) + h.S.Size / 2, cy = GetTop(h.El) + h.S.Size / 2;
             // Half the diagonal of a square of side s is s/√2, so the side is the pointer's
             // distance from the centre times √2. A pointer 100 from the centre gives a side of
             // about 141.
-            double reach = Math.Sqrt((p.X - cx2) * (p.X - cx2) + (p.Y - cy2) * (p.Y - cy2)) * Math.Sqrt(2);
+            double reach = Math.Sqrt((p.X - cx) * (p.X - cx) + (p.Y - cy) * (p.Y - cy)) * Math.Sqrt(2);
             // Sides stay between 60 and 560. The centre comes from the current left and top, so
             // the sticker grows about its centre, except at the top edge, where the next line
             // keeps it from going above 0.
@@ -384,8 +384,8 @@ internal sealed class StickerLayer : Canvas
             h.S.Size = size;
             Fit(h);
             LayoutChrome(h);
-            SetLeft(h.El, cx2 - size / 2);
-            SetTop(h.El, Math.Max(0, cy2 - size / 2));
+            SetLeft(h.El, cx - size / 2);
+            SetTop(h.El, Math.Max(0, cy - size / 2));
             PlaceToolbar();
         };
         // Store changes are saved only on release. Commit re-derives Side and X because the centre
@@ -488,11 +488,11 @@ internal sealed class StickerLayer : Canvas
         // The toolbar is measured here with unlimited room because it may only just have been made
         // visible, before any layout pass has sized it.
         _toolbar.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-        double w = _toolbar.DesiredSize.Width, hh = _toolbar.DesiredSize.Height;
+        double w = _toolbar.DesiredSize.Width, height = _toolbar.DesiredSize.Height;
         double cx = GetLeft(_selected.El) + _selected.S.Size / 2;
         // 52 clears the turning knob, which reaches 40 above the sticker, plus a gap. If the
         // toolbar would come within 4 of the top, it goes 14 below the sticker instead.
-        double top = GetTop(_selected.El) - hh - 52;        // above the knob if it will fit, below if not
+        double top = GetTop(_selected.El) - height - 52;        // above the knob if it will fit, below if not
         if (top < 4) top = GetTop(_selected.El) + _selected.S.Size + 14;
         // Math.Clamp throws when its minimum is above its maximum. The Math.Max keeps the bound at
         // least 4 even when the toolbar is wider than the layer.

@@ -62,7 +62,7 @@ internal static class Visitors
             // Handlers are attached only on a host's first invitation and removed in Leave, so
             // each host has at most one of each.
             host.Closed += HostClosed;
-            host.StateChanged += HostMinimized;
+            host.StateChanged += HostStateChanged;
         }
         _open.Add(new(host, pals));
         Changed?.Invoke();
@@ -73,7 +73,7 @@ internal static class Visitors
     {
         if (_open.RemoveAll(i => i.Host == host) == 0) return;
         host.Closed -= HostClosed;
-        host.StateChanged -= HostMinimized;
+        host.StateChanged -= HostStateChanged;
         Changed?.Invoke();
     }
 
@@ -88,5 +88,5 @@ internal static class Visitors
 
     // A minimized panel is not on screen, so its invitation is set aside; restoring it brings
     // the same pals back through Wanted.
-    private static void HostMinimized(object? sender, EventArgs e) => Changed?.Invoke();
+    private static void HostStateChanged(object? sender, EventArgs e) => Changed?.Invoke();
 }
