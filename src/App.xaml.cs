@@ -381,17 +381,17 @@ public partial class App : Application
         // Width is the largest of the carried width, the window's own width and MinWidth, capped
         // at the monitor's work width. Carried 900, own 1000 and min 600 on a 1920 screen give
         // 1000; a carried 2200 gives 1920.
-        double h = Math.Min(Math.Max(Math.Max(b.Width, w.Width), w.MinWidth), work.Width);
-        double v = Math.Min(Math.Max(Math.Max(b.Height, w.Height), w.MinHeight), work.Height);
-        w.Width = h; w.Height = v;
+        double width = Math.Min(Math.Max(Math.Max(b.Width, w.Width), w.MinWidth), work.Width);
+        double height = Math.Min(Math.Max(Math.Max(b.Height, w.Height), w.MinHeight), work.Height);
+        w.Width = width; w.Height = height;
         if (_carry is { } r)
         {
             w.WindowStartupLocation = WindowStartupLocation.Manual;
             // The Math.Max keeps Clamp's upper bound from falling below its lower one, which would
-            // make Clamp throw. With a work area of 0..1920, h = 1000 and a carried Left of 1500,
+            // make Clamp throw. With a work area of 0..1920, width = 1000 and a carried Left of 1500,
             // the window lands at 920.
-            w.Left = Math.Clamp(r.Left, work.Left, Math.Max(work.Left, work.Right - h));
-            w.Top = Math.Clamp(r.Top, work.Top, Math.Max(work.Top, work.Bottom - v));
+            w.Left = Math.Clamp(r.Left, work.Left, Math.Max(work.Left, work.Right - width));
+            w.Top = Math.Clamp(r.Top, work.Top, Math.Max(work.Top, work.Bottom - height));
         }
     }
 

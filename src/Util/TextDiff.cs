@@ -87,20 +87,20 @@ public static class TextDiff
                 i++;
             }
 
-            foreach (var (ai2, bi2) in Align(a, ai, runA, b, bi, runB,
+            foreach (var (runLeft, runRight) in Align(a, ai, runA, b, bi, runB,
                          ignoreWhitespace, ignoreCase))
             {
                 // Indices from Align are relative to the start of the run at ai and bi. Row line
                 // numbers are 1-based.
-                if (ai2 is { } li && bi2 is { } ri)
+                if (runLeft is { } li && runRight is { } ri)
                 {
-                    var (left2, right2) = Inline(a[ai + li], b[bi + ri],
+                    var (leftParts, rightParts) = Inline(a[ai + li], b[bi + ri],
                         ignoreWhitespace, ignoreCase);
                     rows.Add(new DiffRow(DiffKind.Changed,
-                        ai + li + 1, bi + ri + 1, left2, right2));
+                        ai + li + 1, bi + ri + 1, leftParts, rightParts));
                     changed++;
                 }
-                else if (ai2 is { } gone)
+                else if (runLeft is { } gone)
                 {
                     rows.Add(new DiffRow(DiffKind.Removed,
                         ai + gone + 1, null, Whole(a[ai + gone], true),
@@ -111,7 +111,7 @@ public static class TextDiff
                 {
                     // Align never yields a pair with both sides null, so when the left index is
                     // absent the right one is present.
-                    var came = bi2!.Value;
+                    var came = runRight!.Value;
                     rows.Add(new DiffRow(DiffKind.Added,
                         null, bi + came + 1, Array.Empty<DiffPart>(),
                         Whole(b[bi + came], true)));
@@ -140,8 +140,8 @@ public static class TextDiff
     // how the lines inside one changed run line up before anything inside
     // them is compared. the run is aligned by similarity; a run too large
     // to score pair by pair is zipped by position.
-    private static List<(int?, int?)> Align(List<string> a, int la, int gone,
-        List<string> b, int rb, int came, bool w, bool c)
+    private static List<(int?, int?)> Align(List<string> a, int aStart, int gone,
+        List<string> b, int bStart, int came, bool ignoreWhitespace, bool ignoreCase)
     {
         var pairs = new List<(int?, int?)>();
 
@@ -151,10 +151,10 @@ public static class TextDiff
             // Runs above 40,000 pairs, such as 201 lines against 200, skip scoring. The first
             // Math.Min(gone, came) lines pair by position, and the surplus on the longer side is
             // removed or added.
-            int zero = Math.Min(gone, came);
-            for (int i = 0; i < zero; i++) pairs.Add((i, i));
-            for (int i = zero; i < gone; i++) pairs.Add((i, null));
-            for (int i = zero; i < came; i++) pairs.Add((null, i));
+            int zipped = Math.Min(gone, came);
+            for (int i = 0; i < zipped; i++) pairs.Add((i, i));
+            for (int i = zipped; i < gone; i++) pairs.Add((i, null));
+            for (int i = zipped; i < came; i++) pairs.Add((null, i));
             return pairs;
         }
 
@@ -162,7 +162,7 @@ public static class TextDiff
         for (int x = 0; x < gone; x++)
         {
             for (int y = 0; y < came; y++)
-                similar[x, y] = Similarity(a[la + x], b[rb + y], w, c);
+                similar[x, y] = Similarity(a[aStart + x], b[bStart + y], ignoreWhitespace, ignoreCase);
         }
 
         // a pair is worth its score and anything added or removed costs
@@ -201,11 +201,11 @@ public static class TextDiff
         return pairs;
     }
 
-    private static double Similarity(string l, string r, bool w, bool c)
+    private static double Similarity(string l, string r, bool ignoreWhitespace, bool ignoreCase)
     {
-        var kl = Tokens.Matches(l).Select(x => Key(x.Value, w, c))
+        var kl = Tokens.Matches(l).Select(x => Key(x.Value, ignoreWhitespace, ignoreCase))
             .Where(x => x.Trim().Length > 0).ToArray();
-        var kr = Tokens.Matches(r).Select(x => Key(x.Value, w, c))
+        var kr = Tokens.Matches(r).Select(x => Key(x.Value, ignoreWhitespace, ignoreCase))
             .Where(x => x.Trim().Length > 0).ToArray();
 
         // Whitespace tokens were dropped above. Two lines with no other tokens, such as two blank
