@@ -146,10 +146,10 @@ internal static partial class UiSelfTest
         tasks.Close();
 
         // The Settings window opens on the pet-store gallery, with a card for every pal.
-        var services0 = new Services(SettingsStore.Load(),
+        var services = new Services(SettingsStore.Load(),
             new Sessions.SessionHub(System.Windows.Threading.Dispatcher.CurrentDispatcher, null),
             new Sessions.ClaudeCodeConnector(Path.Combine(folder, "claude.json")));
-        var settingsWin = (SettingsWindow)Hidden(new SettingsWindow(services0));
+        var settingsWin = (SettingsWindow)Hidden(new SettingsWindow(services));
         Check("the Settings window opens with the pet-store gallery (a card for every pal)",
             settingsWin.PalGrid.Children.Count == DeskPals.App.Pals.PalCatalog.All.Count);
         Check("the Settings window has all six tabs", settingsWin.Tabs.Items.Count == 6);
@@ -244,7 +244,7 @@ internal static partial class UiSelfTest
             && notebook.TasksBoxList.Children.Count
                 == noteStore.GetTasks().Count(x => x.Date == DateOnly.FromDateTime(DateTime.Now)));
         noteStore.GetTasks().Last(x => x.Text == "a task that shows on Today");
-        var boxRow = (Grid)((Panel)notebook.TasksBoxList).Children[^1];
+        var boxRow = (Grid)notebook.TasksBoxList.Children[^1];
         Check("each task there has the reminder and delete buttons",
             boxRow.Children.OfType<Button>().Any(
                 b => System.Windows.Automation.AutomationProperties.GetName(b) == "Remind me")
@@ -254,8 +254,7 @@ internal static partial class UiSelfTest
         Check("ticking it in the notebook ticks it in Tasks.md",
             noteStore.GetTasks().Single(x => x.Text == "a task that shows on Today").Done);
         Pump(0.3);                       // the tick rebuilds both lists, so read them again
-        var deleteBox = ((Panel)notebook.TasksBoxList).Children;
-        Press(((Grid)deleteBox[^1]).Children.OfType<Button>().First(
+        Press(((Grid)notebook.TasksBoxList.Children[^1]).Children.OfType<Button>().First(
             b => System.Windows.Automation.AutomationProperties.GetName(b) == "Delete task"));
         Check("the dustbin there deletes it from Tasks.md",
             noteStore.GetTasks().All(x => x.Text != "a task that shows on Today"));
@@ -498,10 +497,10 @@ internal static partial class UiSelfTest
         houseSettings.Current.PalsVisible = false;
         houseSettings.Current.PetNames["Nerd"] = "Ollie";
         houseSettings.Current.EnabledPals = new List<string> { "Nerd", "Boo" };
-        using (var pets = new PetManager(houseSettings, services0.Sessions))
+        using (var pets = new PetManager(houseSettings, services.Sessions))
         {
             pets.Start();
-            var house = (PetHouseWindow)Hidden(new PetHouseWindow(services0, pets));
+            var house = (PetHouseWindow)Hidden(new PetHouseWindow(services, pets));
             Check("the pet house lists every pal on the desk",
                 house.PetList.Children.Count > pets.Pets.Count && pets.Pets.Count >= 1);
             Check("a name given in the pet house is shown for that pet",
@@ -547,7 +546,7 @@ internal static partial class UiSelfTest
         var deskSettings = SettingsStore.Load();
         deskSettings.Current.PalsVisible = true;
         deskSettings.Current.EnabledPals = new List<string> { "Nerd", "Bun" };
-        using (var desk = new PetManager(deskSettings, services0.Sessions) { WorkAreaOverride = new Rect(-9000, 0, 1600, 900) })
+        using (var desk = new PetManager(deskSettings, services.Sessions) { WorkAreaOverride = new Rect(-9000, 0, 1600, 900) })
         {
             desk.Start();
             Pump(3);
@@ -580,7 +579,7 @@ internal static partial class UiSelfTest
             Pump(0.5);
             Check("showing the pals brings every window back",
                 desk.VisibleWindows == desk.Pets.Count && desk.Pets.Count == 2);
-            var deskServices = new Services(deskSettings, services0.Sessions, services0.Claude);
+            var deskServices = new Services(deskSettings, services.Sessions, services.Claude);
             var openHouse = (PetHouseWindow)Hidden(new PetHouseWindow(deskServices, desk));
             var openSettings = (SettingsWindow)Hidden(new SettingsWindow(deskServices));
             Check("open Pet house starts out right",
@@ -602,7 +601,7 @@ internal static partial class UiSelfTest
         // Reminders and alarms: the pal climbs onto the window and comes down once it closes.
         deskSettings.Current.EnabledPals = new List<string> { "Nerd", "Bumble" };
         deskSettings.Current.Reminders = new List<Reminder>();
-        using (var alarmDesk = new PetManager(deskSettings, services0.Sessions) { WorkAreaOverride = new Rect(-9000, 0, 1600, 900) })
+        using (var alarmDesk = new PetManager(deskSettings, services.Sessions) { WorkAreaOverride = new Rect(-9000, 0, 1600, 900) })
         {
             alarmDesk.Start();
             Pump(3);

@@ -53,7 +53,7 @@ internal static partial class UiSelfTest
                                     System.Reflection.BindingFlags.Instance)!
             .Invoke(_app, args);
 
-    static List<MemoriesWindow> OpenPreviews()
+    static List<MemoriesWindow> OpenMemoriesWindows()
     {
         return _app.Windows.OfType<MemoriesWindow>().ToList();
     }
@@ -181,13 +181,13 @@ internal static partial class UiSelfTest
         memories.Close();
 
         // Music: the list is the real one (other tests add tracks), the player stays still.
-        var onMusic = services.Music.Tracks.ToList();
+        var tracksBefore = services.Music.Tracks.ToList();
         var music = (MusicWindow)hidden(new MusicWindow(services, "peach", true));
         CountMarked(music);
         var playButton = ScreenshotMode.Marked(music, "music.player");
         Click(playButton);
         check("preview: the music page explains its player and plays nothing", FeatureCard.On(music)?.Feature.Id == "music.player"
-            && !services.Music.IsPlaying && services.Music.Tracks.SequenceEqual(onMusic));
+            && !services.Music.IsPlaying && services.Music.Tracks.SequenceEqual(tracksBefore));
         check("preview: it lists sample songs", Drawn(music).OfType<System.Windows.Controls.TextBlock>().Any(t => t.Text == "NIGHT TRAIN"));
         music.Close();
 
@@ -227,10 +227,10 @@ internal static partial class UiSelfTest
         {
             notebook.ShowPage(page);
             CountMarked(notebook);
-            var toButton = ScreenshotMode.Marked(notebook, control);
-            // A missing control skips the click, and the check then fails on toButton != null.
-            if (toButton != null) Click(toButton);
-            check($"preview: the {page} preview explains its controls", toButton != null && FeatureCard.On(notebook)?.Feature.Id == control);
+            var marked = ScreenshotMode.Marked(notebook, control);
+            // A missing control skips the click, and the check then fails on marked != null.
+            if (marked != null) Click(marked);
+            check($"preview: the {page} preview explains its controls", marked != null && FeatureCard.On(notebook)?.Feature.Id == control);
         }
         // Moving to Today puts the card away.
         notebook.ShowPage(NotebookPage.Today);
@@ -267,7 +267,7 @@ internal static partial class UiSelfTest
         field.SetValue(_app, services);
         Call("OnNavigate", new object[] { NavTarget.Memories });
         Pump(0.6);
-        var previews = OpenPreviews();
+        var previews = OpenMemoriesWindows();
         check("app: the side rail opens a locked place as its preview", previews.Count == 1 && previews[0].IsPreview && !_app.Windows.OfType<UnlockWindow>().Any());
 
         // A key turns it into the real page, with the licence window still over it.
@@ -276,15 +276,15 @@ internal static partial class UiSelfTest
         Edition.Set(true);
         Call("SwapPreviews", Array.Empty<object>());
         Pump(0.9);
-        var swapped = OpenPreviews();
+        var swapped = OpenMemoriesWindows();
         check("app: a key turns the preview into the real page", swapped.Count == 1 && !swapped[0].IsPreview);
         check("app: and the licence window stays open over it", overIt.IsVisible && swapped.Count == 1 && overIt.Owner == swapped[0]);
         overIt.Close();
         Edition.Set(false);
         Call("SwapPreviews", Array.Empty<object>());
         Pump(0.9);
-        check("app: removing the key brings the preview back", OpenPreviews() is { Count: 1 } back && back[0].IsPreview);
-        foreach (var open in OpenPreviews()) open.Close();
+        check("app: removing the key brings the preview back", OpenMemoriesWindows() is { Count: 1 } back && back[0].IsPreview);
+        foreach (var open in OpenMemoriesWindows()) open.Close();
         field.SetValue(_app, null);
 
         // The visiting pal: a locked page invites its pal onto the desk.
@@ -435,13 +435,13 @@ internal static partial class UiSelfTest
             // their rest heights are recorded.
             foreach (var pet in pets.Pets) pet.Seated = true;
             Pump(4);
-            // metricsFeet is the local function declared further down. It records each pal's Rest.
-            var before = pets.Pets.ToDictionary(p => p, metricsFeet);
+            // RestOf is the local function declared further down. It records each pal's Rest.
+            var before = pets.Pets.ToDictionary(p => p, RestOf);
             bool onFloor = pets.Pets.All(p => !p.Airborne);
             var rose = new List<bool>();
             foreach (double top in new[] { 891d, 878d, 864d, 852d })
             {
-                var last = pets.Pets.ToDictionary(p => p, metricsFeet);
+                var last = pets.Pets.ToDictionary(p => p, RestOf);
                 // Negative while the bar rises. At 891 from 898 each pal should move by −7, within
                 // 0.5.
                 double moved = top - barTop;
@@ -546,7 +546,7 @@ internal static partial class UiSelfTest
             .FirstOrDefault(b => b.Content as string == "TAKE THE TOUR");
         // Declared static, so it captures nothing. It can be declared here and still be used
         // earlier, as local functions allow.
-        static double metricsFeet(Pet p) => p.Rest;
+        static double RestOf(Pet p) => p.Rest;
         if (tourButton != null) press(tourButton);
         // Unhooked at once, so later tours do not set _asked.
         Locks.TourRequested -= TourOffered;

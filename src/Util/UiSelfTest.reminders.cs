@@ -123,8 +123,8 @@ internal static partial class UiSelfTest
         // The box is focused and the dispatcher pumped so the spell checker can mark the word
         // before GetSpellingError is asked about it.
         Pump(0.5);
-        var sp = win.Input.GetSpellingError(win.Input.Text.IndexOf("tommorow", StringComparison.Ordinal));
-        check("remind: Nerd's box underlines a misspelt word as it is typed (Windows' own spell checker)", SpellCheck.GetIsEnabled(win.Input) && sp != null && sp.Suggestions.Contains("tomorrow"));
+        var spellingError = win.Input.GetSpellingError(win.Input.Text.IndexOf("tommorow", StringComparison.Ordinal));
+        check("remind: Nerd's box underlines a misspelt word as it is typed (Windows' own spell checker)", SpellCheck.GetIsEnabled(win.Input) && spellingError != null && spellingError.Suggestions.Contains("tomorrow"));
         // The Sam line is cleared and its card refreshed away, so Enter below acts on a box with
         // no leftover card.
         win.Input.Text = "";
@@ -160,25 +160,25 @@ internal static partial class UiSelfTest
         // set does exactly what it shows
         win.Input.Text = "Remind me to water the plant";
         win.ShowReminders();
-        var got = Cards(win)[0];
-        press(got.ChangeButton);
+        var card = Cards(win)[0];
+        press(card.ChangeButton);
         check("remind: the picker opens on a day and time already chosen, and shows the moment",
-            got.Picked == tomorrow.AddHours(9) && got.Preview.StartsWith("Tomorrow") && got.DayChips.Count() >= 7 && !(got.TimeChips.Count() < 4));
-        got.WhenBox.Text = "blah";
-        check("remind: words it cannot read change nothing, and it says so", got.Picked == tomorrow.AddHours(9) && got.Understood.Contains("could not read"));
-        press(got.TimeChips.First(c => (string)c.Content == "6:00 PM"));
-        check("remind: a time chip picks the time", got.Picked == tomorrow.AddHours(18) && got.Preview.Contains("6:00 PM"));
-        press(got.DayChips.First(c => ((string)c.Content).StartsWith("Today")));
+            card.Picked == tomorrow.AddHours(9) && card.Preview.StartsWith("Tomorrow") && card.DayChips.Count() >= 7 && !(card.TimeChips.Count() < 4));
+        card.WhenBox.Text = "blah";
+        check("remind: words it cannot read change nothing, and it says so", card.Picked == tomorrow.AddHours(9) && card.Understood.Contains("could not read"));
+        press(card.TimeChips.First(c => (string)c.Content == "6:00 PM"));
+        check("remind: a time chip picks the time", card.Picked == tomorrow.AddHours(18) && card.Preview.Contains("6:00 PM"));
+        press(card.DayChips.First(c => ((string)c.Content).StartsWith("Today")));
         // If it is already 6 PM or later, the 6:00 PM chosen above has passed today, so picking
         // Today must clear the moment (Picked null); before then it keeps today's date. Either way
         // every time chip left must still lie ahead of now.
         check("remind: a day chip picks the day, and today keeps only times still to come",
-            (DateTime.Now < DateTime.Today.AddHours(18) ? got.Picked?.Date == DateTime.Today : got.Picked == null)
-            && got.TimeChips.All(c => DateTime.Today.Add(DateTime.Parse((string)c.Content).TimeOfDay) > DateTime.Now));
-        got.WhenBox.Text = "tomorrow 17:30";
-        check("remind: a moment typed in words picks both", got.Picked == tomorrow.AddHours(17).AddMinutes(30) && got.Understood.StartsWith("Read as"));
-        got.TitleBox.Text = "Water the big plant";
-        press(got.SetButton);
+            (DateTime.Now < DateTime.Today.AddHours(18) ? card.Picked?.Date == DateTime.Today : card.Picked == null)
+            && card.TimeChips.All(c => DateTime.Today.Add(DateTime.Parse((string)c.Content).TimeOfDay) > DateTime.Now));
+        card.WhenBox.Text = "tomorrow 17:30";
+        check("remind: a moment typed in words picks both", card.Picked == tomorrow.AddHours(17).AddMinutes(30) && card.Understood.StartsWith("Read as"));
+        card.TitleBox.Text = "Water the big plant";
+        press(card.SetButton);
         check("remind: and sets it, with the words as changed", remindStore.Current.Reminders.Any(IsPlantReminder));
         win.CloseWithoutSaving();
 
@@ -202,7 +202,7 @@ internal static partial class UiSelfTest
         // was set or taken.
         check("remind free: it says once what Bumble would do, and sets nothing",
             win3.ReminderHost.Children.Count == 1 && Cards(win3).Count == 0 && remindStore.Current.Reminders.Count == beforeFree && win3.Input.Text == "Call mum tomorrow");
-        press(Buttons(win3.ReminderHost).First(b => Equals(((ContentControl)b).Content, "See how")));
+        press(Buttons(win3.ReminderHost).First(b => Equals(b.Content, "See how")));
         win3.CloseWithoutSaving();
         var unlocks = Application.Current.Windows.OfType<UnlockWindow>().ToList();
         // Owner must be null, or closing the note box would take the licence window with it. The
@@ -330,11 +330,11 @@ internal static partial class UiSelfTest
             s.Reminders.Clear(); s.PalsVisible = false;
             s.Reminders.Add(new Reminder { Due = DateTime.UtcNow.AddSeconds(-5), Text = "hidden pals reminder" });
         });
-        using (var pillManager = new PetManager(remindStore, services.Sessions))
+        using (var pets = new PetManager(remindStore, services.Sessions))
         {
-            pillManager.WorkAreaOverride = new Rect(-9000, 0, 1600, 900);
-            pillManager.Start();
-            pillManager.CheckJobs();
+            pets.WorkAreaOverride = new Rect(-9000, 0, 1600, 900);
+            pets.Start();
+            pets.CheckJobs();
             // Ringing must both open one alert and take the reminder out of the store.
             check("remind: it rings even while the pals are hidden", Application.Current.Windows.OfType<ReminderAlertWindow>().Count() == 1 && remindStore.Current.Reminders.Count == 0);
             // Alerts are closed so later window counts do not see them.
@@ -373,8 +373,8 @@ internal static partial class UiSelfTest
     internal static Button? TaskDismiss(NoteWindow w, int row, string name)
         => (w.TaskList.Children[row] as Grid)?.Children.OfType<Button>().FirstOrDefault(b => AutomationProperties.GetName(b) == name);
 
-    private static FrameworkElement? NamePill(string name, PetHouseWindow a)
-        => Drawn(a.PetList).OfType<Border>().FirstOrDefault(b => ReferenceEquals(b.Cursor, Cursors.Hand)
+    private static FrameworkElement? NamePill(string name, PetHouseWindow house)
+        => Drawn(house.PetList).OfType<Border>().FirstOrDefault(b => ReferenceEquals(b.Cursor, Cursors.Hand)
             && Drawn(b).OfType<TextBlock>().Any(t => t.Text == name));
 
     /// <summary>
